@@ -1,0 +1,311 @@
+using System;
+using System.IO;
+using System.Web;
+using System.Xml;
+
+namespace VALRELIO.Services.AccessGate.Common
+{
+    /// <summary>
+    /// Process-wide holder for appSettings. The XML document is shared static state: reads go
+    /// through the indexer, and writes either save at once or mark the document dirty for the timer
+    /// to flush.
+    /// </summary>
+    public class AppSettingConfig
+    {
+        private static System.Timers.Timer t;
+
+        private static readonly AppSettingConfig instance;
+
+        private static FileSystemWatcher watch = new FileSystemWatcher();
+        private static Object _lock = new Object();
+        private static bool isRun = false;
+        private static bool isNeedSave = false;
+
+        /// <summary>
+        /// XmlResolver is null so loading the config never resolves external DTDs or entities.
+        /// </summary>
+        static XmlDocument cfgDoc = new XmlDocument { XmlResolver = null };
+        static string cfgFile = string.Empty;
+
+        private AppSettingConfig()
+        {
+        }
+
+        static AppSettingConfig()
+        {
+            instance = new AppSettingConfig();
+
+            // Starts from the app's own config file. If its appSettings names an external file,
+            // cfgFile is repointed to that file and the document is reloaded from it.
+            cfgFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            cfgDoc.Load(cfgFile);
+            var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+            if (appSettingNode != null)
+            {
+                var settingFile = ((XmlElement)appSettingNode).GetAttribute("file");
+                if (!String.IsNullOrEmpty(settingFile))
+                {
+                    if (!ConfigConstString.IsWebApplication)
+                        cfgFile = Path.Combine(ConfigConstString.ExecutablePath, settingFile);
+                    else
+                        cfgFile = HttpContext.Current.Server.MapPath(String.Format("/{0}", settingFile));
+
+                    // A missing settings file is created with an empty appSettings root so the
+                    // Load below does not throw.
+                    if (!File.Exists(cfgFile))
+                        File.AppendAllText(cfgFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><appSettings></appSettings>");
+
+                    cfgDoc.Load(cfgFile);
+                    appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+                    if (appSettingNode == null)
+                    {
+                        cfgDoc.CreateElement("appSettings");
+                        SaveConfigDoc();
+                    }
+
+                    // Only LastWrite changes to a file with the settings file name trigger a
+                    // reload.
+                    watch.Path = ConfigConstString.ExecutablePath;
+                    watch.Filter = settingFile;
+                    watch.NotifyFilter = NotifyFilters.LastWrite;
+                    watch.Changed += watch_Changed;
+                    watch.EnableRaisingEvents = true;
+                }
+            }
+            // The timer is created disabled and GetUp enables it. Once running, it writes the
+            // document every 5000 ms if a change is pending.
+            t = new System.Timers.Timer(5000) { AutoReset = true };
+            t.Elapsed += t_Elapsed;
+        }
+
+        private static void watch_Changed(object sender, FileSystemEventArgs e)
+        {
+            // Skips change events that arrive while a reload is in progress, since one save can
+            // raise several Changed events.
+            if (isRun)
+                return;
+
+            lock (_lock)
+            {
+                isRun = true;
+                try
+                {
+                    byte[] buffer = Xml.ShareReadFile(cfgFile);
+                    // An empty read may mean the writer still holds the file. It retries up to 5
+                    // times 50 ms apart, so at most about 250 ms extra wait.
+                    if (buffer.Length < 1)
+                    {
+                        for (int i = 0; i < 5; ++i)
+                        {
+                            buffer = Xml.ShareReadFile(cfgFile);
+                            if (buffer.Length > 0)
+                                break;
+                            System.Threading.Thread.Sleep(50);
+                        }
+                    }
+                    // Any read or parse failure is swallowed and the document loaded earlier stays
+                    // in use.
+                    cfgDoc.Load(new MemoryStream(buffer));
+                }
+                catch { }
+                isRun = false;
+            }
+        }
+
+        static void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            // Disabled while saving so a slow write is not overlapped by the next tick.
+            t.Enabled = false;
+            if (isNeedSave)
+            {
+                // The flag is cleared before the write, so a change made during the save is picked
+                // up on the next tick.
+                isNeedSave = false;
+                SaveConfigDoc();
+            }
+            t.Enabled = true;
+        }
+
+        public static AppSettingConfig Instance
+        {
+            get
+            {
+                return instance;
+            }
+        }
+
+        static void SaveConfigDoc()
+        {
+            lock (new Object())
+            {
+                XmlTextWriter writer = new XmlTextWriter(cfgFile, null);
+                writer.Formatting = Formatting.Indented;
+                cfgDoc.WriteTo(writer);
+                writer.Flush();
+                writer.Close();
+            }
+        }
+
+        /// <summary>
+        /// Defers the save: marks the document dirty and lets the timer write it within about 5
+        /// seconds.
+        /// </summary>
+        void GetUp()
+        {
+            isNeedSave = true;
+            t.Enabled = true;
+        }
+
+        /// <summary>
+        /// Returns an empty string, never null, when appSettings or the key is absent.
+        /// </summary>
+        public string this[string key]
+        {
+            get
+            {
+                var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+                if (appSettingNode == null)
+                    return "";
+                // The XPath starts with //, so the key is matched anywhere in the document, not
+                // only under appSettings.
+                var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
+                if (xmlAppSetting == null)
+                    return "";
+                return xmlAppSetting.GetAttribute("value");
+            }
+        }
+
+        /// <summary>
+        /// With saveAtOnce the file is written now. Otherwise a changed value is left to the timer,
+        /// and an unchanged value causes no write.
+        /// </summary>
+        public void SetAppSettingKey(string key, string value, bool saveAtOnce = false)
+        {
+            var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+            if (appSettingNode == null)
+                appSettingNode = cfgDoc.CreateElement("appSettings");
+
+            bool getup = false;
+
+            var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
+            if (xmlAppSetting != null)
+            {
+                if (xmlAppSetting.GetAttribute("value") == value)
+                    getup = false;
+                else
+                {
+                    xmlAppSetting.SetAttribute("value", value);
+                    if (saveAtOnce)
+                    {
+                        SaveConfigDoc();
+                        return;
+                    }
+                    getup = true;
+                }
+            }
+            else
+            {
+                // A new key added without saveAtOnce does not set getup. It reaches the file only
+                // when a later save writes the document.
+                var xmlNode = cfgDoc.CreateElement("add");
+                xmlNode.SetAttribute("key", key);
+                xmlNode.SetAttribute("value", value);
+                appSettingNode.AppendChild(xmlNode);
+                if (saveAtOnce)
+                {
+                    SaveConfigDoc();
+                    getup = false;
+                }
+            }
+            if (getup)
+                GetUp();
+        }
+    }
+
+    public static class HttpData
+    {
+        public static string GetConsoleHandlerHtml(string ip, int? port, string postData)
+        {
+            // Ensures the handler sees Operater=Console; the case-insensitive check avoids adding
+            // it twice.
+            if (postData.IndexOf("Operater=Console", StringComparison.InvariantCultureIgnoreCase) < 0)
+                postData += "&Operater=Console";
+
+            // Null or 0 means the default HTTP port 80.
+            if (!port.HasValue || port.Value == 0)
+                port = 80;
+
+            return GetHtml(string.Format("http://{0}:{1}/ConsoleHandler.ashx", ip, port), postData);
+        }
+
+        public static string GetHtml(string url, string postData, string server = null, string cookie = null)
+        {
+            // The post body is encoded with the system default code page, while the response is
+            // decoded as UTF-8.
+            byte[] byteRequest = System.Text.Encoding.Default.GetBytes(postData);
+            return GetHtml(url, byteRequest, server, cookie);
+        }
+
+        static string GetHtml(string url, byte[] byteRequest, string server = null, string cookie = null)
+        {
+            string html;
+            using (Stream strm = new MemoryStream(GetHtmlByBytes(url, byteRequest, server, cookie)))
+            {
+                StreamReader sr = new StreamReader(strm, System.Text.Encoding.UTF8);
+                html = sr.ReadToEnd();
+                sr.Close();
+            }
+
+            return html;
+        }
+
+        public static byte[] GetHtmlByBytes(string url, byte[] byteRequest, string server = null, string cookie = null)
+        {
+            var httpRequest = (System.Net.HttpWebRequest) System.Net.WebRequest.Create(url);
+            // Cookies are attached only when both server and cookie are given, and server must be
+            // an absolute URI for SetCookies.
+            if (!string.IsNullOrEmpty(server) && !string.IsNullOrEmpty(cookie))
+            {
+                var cookieCon = new System.Net.CookieContainer();
+                cookieCon.SetCookies(new Uri(server), cookie);
+                httpRequest.CookieContainer = cookieCon;
+            }
+
+            httpRequest.ContentType = "application/x-www-form-urlencoded";
+            httpRequest.Accept = "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-shockwave-flash, */*";
+            httpRequest.Referer = "http://console.example/ConsoleHandler.ashx";
+            httpRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; Maxthon; .NET CLR 1.1.4322)";
+            httpRequest.Method = "Post";
+            // ContentLength must equal the number of bytes written below.
+            httpRequest.ContentLength = byteRequest.Length;
+
+            using (var postStream = httpRequest.GetRequestStream())
+                postStream.Write(byteRequest, 0, byteRequest.Length);
+
+            var httpResponse = (System.Net.HttpWebResponse)httpRequest.GetResponse();
+            byte[] bytes;
+            using (var stream = httpResponse.GetResponseStream())
+                bytes = ReadFully(stream);
+
+            return bytes;
+        }
+
+        /// <summary>
+        /// Reads to the end of the stream in 128-byte chunks; Read returning 0 marks the end.
+        /// </summary>
+        private static byte[] ReadFully(Stream stream)
+        {
+            var buffer = new byte[128];
+            using (var ms = new MemoryStream())
+            {
+                while (true)
+                {
+                    int read = stream.Read(buffer, 0, buffer.Length);
+                    if (read <= 0)
+                        return ms.ToArray();
+                    ms.Write(buffer, 0, read);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,237 @@
+using System;
+using Microsoft.Web.Administration;
+
+namespace VALRELIO.Services.AccessGate.Common {
+    /// <summary>
+    /// 该IIS控制方法在站点部署在IIS Express 上运行时，存在问题或不可用。
+    /// </summary>
+    [Obsolete("该IIS控制方法在站点部署在IIS Express 上运行时，存在问题或不可用。")]
+    public class IIS7 : InterfaceIIS {
+        private ServerManager IisManager = new ServerManager(false, @"%systemroot%\System32\inetsrv\config\applicationHost.config");
+
+        public void Create(string name, string bindingProtocol, string bindingInformation, string physicalPath, string runtimeVersion = "v4.0") {
+            // The pool takes the site's name and is committed together with the site. The site
+            // will not start automatically.
+            Site newsite = IisManager.Sites.Add(name, bindingProtocol, bindingInformation, physicalPath);
+            CreateApplicationPool(name);
+            newsite.ServerAutoStart = false;
+            newsite.ApplicationDefaults.ApplicationPoolName = name;
+            IisManager.CommitChanges();
+        }
+
+        public void Remove(string siteName) {
+            // A missing site or pool is skipped, and the site is stopped before it is removed.
+            Site site = IisManager.Sites[siteName];
+            ApplicationPool pool = IisManager.ApplicationPools[siteName];
+
+            if (site != null) {
+                site.Stop();
+                IisManager.Sites.Remove(site);
+            }
+            if (pool != null) {
+                pool.Delete();
+            }
+
+            IisManager.CommitChanges();
+        }
+
+        public void Stop(string siteName) {
+            // Missing objects, and those already stopping or stopped, are skipped.
+            Site site = IisManager.Sites[siteName];
+            ApplicationPool pool = IisManager.ApplicationPools[siteName];
+
+            if (site != null && site.State != ObjectState.Stopping && site.State != ObjectState.Stopped) {
+                site.Stop();
+            }
+
+            if (pool != null && pool.State != ObjectState.Stopping && pool.State != ObjectState.Stopped) {
+                pool.Stop();
+            }
+
+            IisManager.CommitChanges();
+        }
+
+        public void Start(string siteName) {
+            Site site = IisManager.Sites[siteName];
+
+            if (site != null && site.State != ObjectState.Started && site.State != ObjectState.Starting) {
+                site.Start();
+            }
+
+            // Falls back to DefaultAppPool when no pool carries the site's name.
+            ApplicationPool pool = IisManager.ApplicationPools[siteName] ?? IisManager.ApplicationPools["DefaultAppPool"];
+            if (pool != null && pool.State != ObjectState.Started && pool.State != ObjectState.Starting) {
+                pool.Start();
+            }
+
+            IisManager.CommitChanges();
+        }
+
+        public void Reset(string siteName) {
+            Stop(siteName);
+            System.Threading.Thread.Sleep(1000);
+            Start(siteName);
+        }
+
+        /// <summary>
+        /// Creates a 32-bit, Classic-pipeline, auto-start pool. Without isSave it is saved only by
+        /// the caller's later CommitChanges.
+        /// </summary>
+        public void CreateApplicationPool(string name, bool isSave = false, string runtimeVersion = "v4.0") {
+            ApplicationPool newpool = IisManager.ApplicationPools.Add(name);
+            newpool.Enable32BitAppOnWin64 = true;
+            newpool.ManagedRuntimeVersion = runtimeVersion;
+            //托管管道模式：经典
+            newpool.ManagedPipelineMode = ManagedPipelineMode.Classic;
+            newpool.AutoStart = true;
+
+            if (isSave) {
+                IisManager.CommitChanges();
+            }
+        }
+
+        public void AddApplication(string siteName, string path, string physicalPath, string applicationPoolName = null) {
+            Site site = IisManager.Sites[siteName];
+            Microsoft.Web.Administration.Application app = site.Applications.Add(path, physicalPath);
+
+            // A missing pool is created here and saved by the same commit as the application.
+            if (!string.IsNullOrEmpty(applicationPoolName)) {
+                ApplicationPool pool = IisManager.ApplicationPools[applicationPoolName];
+                if (pool == null) {
+                    CreateApplicationPool(applicationPoolName);
+                }
+                app.ApplicationPoolName = applicationPoolName;
+            }
+            IisManager.CommitChanges();
+        }
+
+        public void CreateVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
+            // A null or empty applicationPath selects the site's first application. A leading
+            // slash is added, so "files" becomes "/files".
+            Application app = IisManager.Sites[siteName].Applications[0];
+            if (!string.IsNullOrEmpty(applicationPath)) {
+                app = IisManager.Sites[siteName].Applications[applicationPath];
+            }
+
+            if (!path.StartsWith("/")) {
+                path = "/" + path;
+            }
+
+            app.VirtualDirectories.Add(path, physicalPath);
+            IisManager.CommitChanges();
+        }
+
+        public void ModifyVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
+            // Resolves the application and path the same way as CreateVirtualDir.
+            Application app = IisManager.Sites[siteName].Applications[0];
+            if (!string.IsNullOrEmpty(applicationPath)) {
+                app = IisManager.Sites[siteName].Applications[applicationPath];
+            }
+
+            if (!path.StartsWith("/")) {
+                path = "/" + path;
+            }
+
+            app.VirtualDirectories[path].PhysicalPath = physicalPath;
+            IisManager.CommitChanges();
+        }
+
+        /// <summary>
+        /// Returns Unknown for a missing site and for any state not listed.
+        /// </summary>
+        public IISStatus Status(string siteName) {
+            Site site = IisManager.Sites[siteName];
+            if (site != null) {
+                switch (site.State) {
+                    case ObjectState.Started: return IISStatus.Started;
+                    case ObjectState.Starting: return IISStatus.Starting;
+                    case ObjectState.Stopped: return IISStatus.Stopped;
+                    case ObjectState.Stopping: return IISStatus.Stopping;
+                    case ObjectState.Unknown: return IISStatus.Unknown;
+                }
+            }
+            return IISStatus.Unknown;
+        }
+
+        #region special
+
+        /// <summary>
+        /// 开启IIS服务
+        /// </summary>
+        public void StartIIS() {
+            // IISADMIN starts before W3SVC, and services already running or starting are skipped.
+            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
+            ctl.Refresh();
+
+            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                ctl.Start();
+            }
+
+            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
+            ctl2.Refresh();
+
+            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                ctl2.Start();
+            }
+        }
+        /// <summary>
+        /// 停止IIS服务
+        /// </summary>
+        public void StopIIS() {
+            // Stops both services without waiting for them.
+            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
+            ctl.Refresh();
+
+            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                ctl.Stop();
+            }
+
+            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
+            ctl2.Refresh();
+
+            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                ctl2.Stop();
+            }
+        }
+
+        /// <summary>
+        /// 重置IIS
+        /// </summary>
+        public void ResetIIS() {
+            // Waits up to 10 s in 100 ms polls, then falls back to a hidden iisreset.
+            StopIIS();
+
+            System.Threading.AutoResetEvent autoEvent = new System.Threading.AutoResetEvent(false);
+            System.Threading.Timer myTimer = new System.Threading.Timer(TimerProc, autoEvent, 0, 100);
+            bool isStop = autoEvent.WaitOne(10000, false);
+            if (isStop) {
+                myTimer.Dispose();
+                autoEvent.Dispose();
+                StartIIS();
+            } else {
+                var info = new System.Diagnostics.ProcessStartInfo("iisreset") { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
+                System.Diagnostics.Process.Start(info);
+            }
+        }
+
+        /// <summary>
+        /// 重置定时事件
+        /// </summary>
+        /// <param name="state"></param>
+        private void TimerProc(object state) {
+            System.Threading.AutoResetEvent autoEvent = (System.Threading.AutoResetEvent)state;
+
+            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
+            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
+            ctl.Refresh();
+            ctl2.Refresh();
+
+            if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
+                autoEvent.Set();
+            }
+        }
+
+        #endregion
+
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+
+namespace VALRELIO.Services.AccessGate.Common.Queueger
+{
+    /// <summary>
+    /// One log entry: time, text, type and an optional exception.
+    /// </summary>
+    public class Msg
+    {
+        public DateTime Datetime { get; set; }
+
+        public string Text { get; set; }
+
+        public MsgType Type { get; set; }
+
+        public Exception Exception { get; set; }
+
+        /// <summary>
+        /// Empty text and Unknown type, stamped with the current local time.
+        /// </summary>
+        public Msg() : this("", MsgType.Unknown)
+        { }
+
+        public Msg(string t, MsgType p) : this(DateTime.Now, t, p)
+        { }
+
+        /// <summary>
+        /// Text stays null for exception entries.
+        /// </summary>
+        public Msg(Exception exception, MsgType p) : this(DateTime.Now, null, p, exception)
+        { }
+
+        public Msg(DateTime dt, string t, MsgType p, Exception exception =null )
+        {
+            Datetime = dt;
+            Type = p;
+            Text = t;
+            Exception = exception;
+        }
+
+        /// <summary>
+        /// Tab-separated time and text ending in a newline; type and exception are left out.
+        /// </summary>
+        public string ToString()
+        {
+            return Datetime.ToString() + "\t" + Text + "\n";
+        }
+    }
+}
