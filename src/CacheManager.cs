@@ -133,11 +133,12 @@ namespace VALRELIO.Services.AccessGate.Common
             {
                 return null;
             }
-            var keys = cacheKey.Select(GetKey).ToArray();
+            var keys = new string[cacheKey.Length];
+            for (int i = 0; i < keys.Length; i++) keys[i] = GetKey(cacheKey[i]);
 
             // The returned dictionary is keyed by the prefixed cache keys, not the names passed
-            // in.
-            return Cache.GetValues(keys, null).ToDictionary(a => a.Key, b => b.Value as T);
+            // in, and is empty when no key is found.
+            return (Cache.GetValues(keys, null) ?? new Dictionary<string, object>()).ToDictionary(a => a.Key, b => b.Value as T);
         }
 
         /// <summary>
@@ -152,8 +153,9 @@ namespace VALRELIO.Services.AccessGate.Common
             {
                 return null;
             }
-            var keys = cacheKey.Select(GetKey).ToArray();
-            return Cache.GetValues(keys, regionName).ToDictionary(a => a.Key, b => b.Value as T);
+            var keys = new string[cacheKey.Length];
+            for (int i = 0; i < keys.Length; i++) keys[i] = GetKey(cacheKey[i]);
+            return (Cache.GetValues(keys, regionName) ?? new Dictionary<string, object>()).ToDictionary(a => a.Key, b => b.Value as T);
         }
         
         /// <summary>
@@ -202,7 +204,7 @@ namespace VALRELIO.Services.AccessGate.Common
             }
 
             // With the default amount and ExpireType.Default, the amount becomes a random fraction
-            // in [0.167, 1).
+            // of an hour in [0.167, 1), added as hours below.
             if (addValue == 1 && expireType == ExpireType.Default)
             {
                 var rdm = new Random((int)DateTime.Now.Ticks);
@@ -220,6 +222,7 @@ namespace VALRELIO.Services.AccessGate.Common
             switch (expireType)
             {
                 case ExpireType.Hour:
+                case ExpireType.Default:
                     endTime = endTime.AddHours(addValue);
                     break;
                 case ExpireType.Day:

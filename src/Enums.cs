@@ -9,7 +9,8 @@ namespace VALRELIO.Services.AccessGate.Common
         Minute,
         Second,
         Day,
-        Month
+        Month,
+        Default
     }
 }
 

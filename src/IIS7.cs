@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.Web.Administration;
 
 namespace VALRELIO.Services.AccessGate.Common {
@@ -134,6 +135,24 @@ namespace VALRELIO.Services.AccessGate.Common {
 
             app.VirtualDirectories[path].PhysicalPath = physicalPath;
             IisManager.CommitChanges();
+        }
+
+        /// <summary>
+        /// Counts the virtual directories of the application at applicationPath whose path starts
+        /// with path.
+        /// </summary>
+        public int GetVirtualDirCount(string siteName, string path = "/", bool searchChildren = false, string applicationPath = "/") {
+            Application app = IisManager.Sites[siteName].Applications[applicationPath];
+            return app.VirtualDirectories.Count(a => a.Path.StartsWith(path));
+        }
+
+        /// <summary>
+        /// One past the number of virtual directories plus applications under /FileStorage/.
+        /// </summary>
+        public int GetNextVirtualDirIndex(string siteName) {
+            int order = GetVirtualDirCount(siteName, "/FileStorage/");
+            order += IisManager.Sites[siteName].Applications.Count(a => a.Path.StartsWith("/FileStorage/"));
+            return order + 1;
         }
 
         /// <summary>

@@ -14,6 +14,60 @@ namespace VALRELIO.Services.AccessGate.Common
     public class IISWMI : InterfaceIIS
     {
         /// <summary>
+        /// 创建站点，并创建同名的应用程序池作为站点的池
+        /// </summary>
+        public void Create(string name, string bindingProtocol, string bindingInformation, string physicalPath, string runtimeVersion = "v4.0")
+        {
+            try
+            {
+                var scope = new ManagementScope(@"\\.\root\WebAdministration");
+                scope.Connect();
+
+                var binding = new ManagementClass(scope, new ManagementPath("BindingElement"), null).CreateInstance();
+                binding["BindingInformation"] = bindingInformation;
+                binding["Protocol"] = bindingProtocol;
+
+                var siteClass = new ManagementClass(scope, new ManagementPath("Site"), null);
+                ManagementBaseObject inParams = siteClass.GetMethodParameters("Create");
+                inParams["Name"] = name;
+                inParams["Bindings"] = new ManagementBaseObject[] { binding };
+                inParams["PhysicalPath"] = physicalPath;
+                siteClass.InvokeMethod("Create", inParams, null);
+
+                CreateApplicationPool(name, true, runtimeVersion);
+
+                var site = new ManagementObject(String.Format("\\\\.\\root\\WebAdministration:Site.Name='{0}'", name));
+                var applicationDefaults = (ManagementBaseObject)site.GetPropertyValue("ApplicationDefaults");
+                applicationDefaults["ApplicationPool"] = name;
+                site.SetPropertyValue("ApplicationDefaults", applicationDefaults);
+                site.Put();
+            }
+            catch (ManagementException e)
+            {
+                throw new IISException("操作站点【" + name + "】时出现异常:" + e.Message, e);
+            }
+        }
+
+        /// <summary>
+        /// 删除站点及同名的应用程序池
+        /// </summary>
+        public void Remove(string siteName)
+        {
+            var siteRoot = new ManagementObject(String.Format("\\\\.\\root\\WebAdministration:Site.Name='{0}'", siteName));
+            var siteRootPool = new ManagementObject(String.Format("\\\\.\\root\\WebAdministration:ApplicationPool.Name='{0}'", siteName));
+
+            try
+            {
+                siteRoot.Delete();
+                siteRootPool.Delete();
+            }
+            catch (ManagementException e)
+            {
+                throw new IISException("操作站点【" + siteName + "】时出现异常:" + e.Message, e);
+            }
+        }
+
+        /// <summary>
         /// 停止指定站点 和 池
         /// </summary>
         /// <param name="siteName">站点名称</param>

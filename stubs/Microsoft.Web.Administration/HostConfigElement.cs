@@ -1,0 +1,86 @@
+// Stand-in for Microsoft.Web.Administration: the element and collection bases over the XML of
+// applicationHost.config.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Microsoft.Web.Administration
+{
+    public abstract class HostConfigElement
+    {
+        internal readonly XElement Element;
+
+        internal HostConfigElement(XElement element)
+        {
+            Element = element;
+        }
+
+        internal string Get(string name)
+        {
+            return (string)Element.Attribute(name);
+        }
+
+        internal void Set(string name, object value)
+        {
+            Element.SetAttributeValue(name, value);
+        }
+    }
+
+    public abstract class HostConfigCollection<T> : IEnumerable<T> where T : HostConfigElement
+    {
+        private readonly XElement parent;
+        private readonly string elementName;
+        private readonly List<T> items;
+
+        internal HostConfigCollection(XElement parent, string elementName)
+        {
+            this.parent = parent;
+            this.elementName = elementName;
+            items = parent.Elements(elementName).Select(Wrap).ToList();
+        }
+
+        internal abstract T Wrap(XElement element);
+
+        public int Count
+        {
+            get { return items.Count; }
+        }
+
+        public T this[int index]
+        {
+            get { return items[index]; }
+        }
+
+        public void Remove(T element)
+        {
+            element.Element.Remove();
+            items.Remove(element);
+        }
+
+        internal T Find(string attribute, string value)
+        {
+            return items.FirstOrDefault(a => string.Equals(a.Get(attribute), value, StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal T AddElement(params object[] content)
+        {
+            var element = new XElement(elementName, content);
+            parent.Add(element);
+            var item = Wrap(element);
+            items.Add(item);
+            return item;
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            return items.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}
