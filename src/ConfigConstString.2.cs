@@ -176,8 +176,8 @@ namespace VALRELIO.Services.AccessGate.Common
         }
 
         /// <summary>
-        /// With saveAtOnce the file is written now. Otherwise a changed value is left to the timer,
-        /// and an unchanged value causes no write.
+        /// With saveAtOnce the file is written now. Otherwise a changed or new value is left to the
+        /// timer, and an unchanged value causes no write.
         /// </summary>
         public void SetAppSettingKey(string key, string value, bool saveAtOnce = false)
         {
@@ -205,17 +205,14 @@ namespace VALRELIO.Services.AccessGate.Common
             }
             else
             {
-                // A new key added without saveAtOnce does not set getup. It reaches the file only
-                // when a later save writes the document.
+                // A new key added without saveAtOnce is left to the timer, as a changed value is.
                 var xmlNode = cfgDoc.CreateElement("add");
                 xmlNode.SetAttribute("key", key);
                 xmlNode.SetAttribute("value", value);
                 appSettingNode.AppendChild(xmlNode);
                 if (saveAtOnce)
-                {
                     SaveConfigDoc();
-                    getup = false;
-                }
+                getup = !saveAtOnce;
             }
             if (getup)
                 GetUp();

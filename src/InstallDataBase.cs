@@ -162,12 +162,26 @@ namespace VALRELIO.Services.AccessGate.Common
             }
         }
 
+        private string _password;
         /// <summary>
-        /// No admin fallback here, unlike UserId, so an empty account pairs the admin user with
-        /// this password.
+        /// Without an own account the admin password is returned, as for UserId.
         /// </summary>
         [XmlElement("password")]
-        public string Password { get; set; }
+        public string Password
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(_userId))
+                {
+                    return AdminPassword;
+                }
+                return _password;
+            }
+            set
+            {
+                _password = value;
+            }
+        }
     }
 
 

@@ -169,12 +169,12 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         {
             get
             {
-                // Never returns null. When the config has no list, the new empty list is not
-                // stored back into SysConfig.
+                // Never returns null. When the config has no list, a new empty list is kept in
+                // SysConfig, so that what is added to it is saved.
                 var apps = SysConfig.Apps;
                 if (apps == null)
                 {
-                    apps = new List<ValrelioApp>();
+                    apps = SysConfig.Apps = new List<ValrelioApp>();
                 }
                 return apps;
             }
@@ -336,16 +336,18 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
             {
                 if(property != null)
                 {
-                    // A null password keeps the stored one. The break also skips every property
-                    // listed after it.
-                    if (property.Name == ConfigValue.DataBaseConstStr.PASSWORD && property.Value == null) break;
+                    // A null password keeps the stored one; the properties after it still apply.
+                    if (property.Name == ConfigValue.DataBaseConstStr.PASSWORD && property.Value == null) continue;
                     var sProperty = ds.Properties.FirstOrDefault(b => b.Name.Equals(property.Name, StringComparison.CurrentCultureIgnoreCase));
                     if(sProperty == null)
                     {
                         // New properties are added only when they have a value, and adding one
-                        // does not set isSaveAssignment.
+                        // is a change to save.
                         if (!string.IsNullOrEmpty(property.Value))
+                        {
                             ds.Properties.Add(new Property { Name = property.Name, Value = property.Value });
+                            isSaveAssignment = true;
+                        }
                     }
                     else
                     {
@@ -357,8 +359,8 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     }
                 }
             }
-            // Writes only when the provider name, the description or an existing property value
-            // differed.
+            // Writes only when the provider name, the description or a property value differed, or
+            // a property was added.
             if(isSaveAssignment)
                 Save();
         }

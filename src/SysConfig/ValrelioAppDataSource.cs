@@ -33,16 +33,16 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
              // nothing.
              xm = new XmlNamespaceManager(_bizConfig.NameTable);
              xm.AddNamespace("ns", root.NamespaceURI);
-             // Only dataSource elements under ds/dataSources are read; this node list is taken
-             // once, so elements added later by AddOrUpdateByName are not in it.
+             // Only dataSource elements under ds/dataSources are read; Save takes this node list
+             // again after every change.
              dataSource = root.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource",xm);
 
        
         }
 
         /// <summary>
-        /// The list is built once and cached, but an empty result is rebuilt on every call because
-        /// only a non-empty cache is returned.
+        /// The list is built once and cached until Save drops it, but an empty result is rebuilt on
+        /// every call because only a non-empty cache is returned.
         /// </summary>
         public List<DataSource> DataSourceList
         {
@@ -172,8 +172,8 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         }
 
         /// <summary>
-        /// Searches the node list captured in the constructor, so an entry appended in this session
-        /// is not found again and a second call with that name appends a duplicate.
+        /// Searches the node list of the saved document, so an entry appended earlier is found and
+        /// updated.
         /// </summary>
         private XmlElement GetDataSourceNode(string dsName)
         {
@@ -304,6 +304,8 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         private void Save()
         {
            _bizConfig.Save(FilePath);
+           dataSource = _bizConfig.DocumentElement.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource", xm);
+           dataSourceList = null;
         }
     }
 }
