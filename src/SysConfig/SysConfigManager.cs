@@ -22,11 +22,6 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// reload.
         /// </summary>
         private static bool isSave = false;
-        /// <summary>
-        /// Flips on every Changed event, so only every other event is handled. One write can raise
-        /// Changed more than once.
-        /// </summary>
-        private static bool isRun = false;
         private static readonly object _lock = new object();
 
         /// <summary>
@@ -84,16 +79,11 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         }
 
         /// <summary>
-        /// Order matters here: the duplicate-event toggle is checked before the own-save flag.
+        /// Every Changed event but the one of this process's own save reloads the file. One write
+        /// may raise Changed once (Mono) or more than once, and reloading again is harmless.
         /// </summary>
         private static void watch_Changed(object sender, FileSystemEventArgs e)
         {
-            if (isRun)
-            {
-                isRun =false;
-                return;
-            }
-            isRun = true;
             if (isSave)
             {
                 isSave = false;
