@@ -48,9 +48,12 @@ namespace VALRELIO.Services.AccessGate.Common
         {
             get
             {
-                // This is null outside an ASP.NET-hosted app domain, so the check is false for
-                // services and console processes.
-                return !string.IsNullOrEmpty(System.Web.HttpRuntime.AppDomainAppVirtualPath);
+                // ASP.NET sets the domain's virtual path (".appVPath", which
+                // HttpRuntime.AppDomainAppVirtualPath reports) only in the app domains it hosts, so
+                // the check is false for services and console processes. It is read from the domain,
+                // since on Mono touching HttpRuntime outside ASP.NET empties ConfigurationManager's
+                // settings in any app domain but the default one.
+                return !string.IsNullOrEmpty(AppDomain.CurrentDomain.GetData(".appVPath") as string);
             }
         }
 
