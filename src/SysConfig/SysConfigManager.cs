@@ -178,30 +178,35 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// <returns></returns>
         public string AppSetting(string key, string value = null)
         {
-            #region 判断
-            // Returns null when the file has no appSettings element. Keys match case-insensitively
-            // in the current culture. A missing key is added with the given value (possibly null),
-            // saved, and "" is returned. Example: the first read of LockServerAddress adds an
-            // entry with a null value and returns "". A null value on an existing key only reads
-            // it. A different value overwrites it and saves.
-            if (SysConfig.SystemConfig.AppSetting == null) 
-                return null;
-            #endregion
-            var set = SysConfig.SystemConfig.AppSetting.FirstOrDefault(a => a.Name.Equals(key, StringComparison.CurrentCultureIgnoreCase));
-            if (set == null)
+            // Held across the change and its save, so that a reload of the file never swaps the
+            // settings in between and never reads a half-written file.
+            lock (_lock)
             {
-                SysConfig.SystemConfig.AppSetting.Add(new AppSetting() { Name = key,Value =  value });
-                Save();
-                return "";
-            }
-            else
-            {
-                if (value != null && set.Value != value)
+                #region 判断
+                // Returns null when the file has no appSettings element. Keys match case-insensitively
+                // in the current culture. A missing key is added with the given value (possibly null),
+                // saved, and "" is returned. Example: the first read of LockServerAddress adds an
+                // entry with a null value and returns "". A null value on an existing key only reads
+                // it. A different value overwrites it and saves.
+                if (SysConfig.SystemConfig.AppSetting == null) 
+                    return null;
+                #endregion
+                var set = SysConfig.SystemConfig.AppSetting.FirstOrDefault(a => a.Name.Equals(key, StringComparison.CurrentCultureIgnoreCase));
+                if (set == null)
                 {
-                    set.Value = value;
+                    SysConfig.SystemConfig.AppSetting.Add(new AppSetting() { Name = key,Value =  value });
                     Save();
+                    return "";
                 }
-                return set.Value;
+                else
+                {
+                    if (value != null && set.Value != value)
+                    {
+                        set.Value = value;
+                        Save();
+                    }
+                    return set.Value;
+                }
             }
         }
 
@@ -211,10 +216,13 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// <param name="app"></param>
         public bool AddValrelioApp(ValrelioApp app)
         {
-            // Always returns true. Duplicates are not checked.
-            Apps.Add(app);
-            Save();
-            return true;
+            lock (_lock)
+            {
+                // Always returns true. Duplicates are not checked.
+                Apps.Add(app);
+                Save();
+                return true;
+            }
         }
 
         /// <summary>
@@ -310,49 +318,52 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// <param name="dataSource"></param>
         public void ModifyDataBase(DataSource dataSource)
         {
-            var isSaveAssignment = false;
-            // dataSource.Name must match an existing data source, ignoring case.
-            var ds = SysConfig.DataService.DataSources.FirstOrDefault(a => a.Name.Equals(dataSource.Name, StringComparison.CurrentCultureIgnoreCase));
-            // The incoming ProviderName is used only to detect a change. The stored one is always
-            // derived from DatabaseType.
-            if (ds.ProviderName != dataSource.ProviderName || ds.Description != dataSource.Description)
+            lock (_lock)
             {
-                isSaveAssignment = true;
-            }
-            ds.ProviderName = GetSqlProvider(dataSource.DatabaseType);
-            ds.DatabaseType = dataSource.DatabaseType;
-            ds.Description = dataSource.Description;
-            foreach(var property in dataSource.Properties)
-            {
-                if(property != null)
+                var isSaveAssignment = false;
+                // dataSource.Name must match an existing data source, ignoring case.
+                var ds = SysConfig.DataService.DataSources.FirstOrDefault(a => a.Name.Equals(dataSource.Name, StringComparison.CurrentCultureIgnoreCase));
+                // The incoming ProviderName is used only to detect a change. The stored one is always
+                // derived from DatabaseType.
+                if (ds.ProviderName != dataSource.ProviderName || ds.Description != dataSource.Description)
                 {
-                    // A null password keeps the stored one; the properties after it still apply.
-                    if (property.Name == ConfigValue.DataBaseConstStr.PASSWORD && property.Value == null) continue;
-                    var sProperty = ds.Properties.FirstOrDefault(b => b.Name.Equals(property.Name, StringComparison.CurrentCultureIgnoreCase));
-                    if(sProperty == null)
+                    isSaveAssignment = true;
+                }
+                ds.ProviderName = GetSqlProvider(dataSource.DatabaseType);
+                ds.DatabaseType = dataSource.DatabaseType;
+                ds.Description = dataSource.Description;
+                foreach(var property in dataSource.Properties)
+                {
+                    if(property != null)
                     {
-                        // New properties are added only when they have a value, and adding one
-                        // is a change to save.
-                        if (!string.IsNullOrEmpty(property.Value))
+                        // A null password keeps the stored one; the properties after it still apply.
+                        if (property.Name == ConfigValue.DataBaseConstStr.PASSWORD && property.Value == null) continue;
+                        var sProperty = ds.Properties.FirstOrDefault(b => b.Name.Equals(property.Name, StringComparison.CurrentCultureIgnoreCase));
+                        if(sProperty == null)
                         {
-                            ds.Properties.Add(new Property { Name = property.Name, Value = property.Value });
-                            isSaveAssignment = true;
+                            // New properties are added only when they have a value, and adding one
+                            // is a change to save.
+                            if (!string.IsNullOrEmpty(property.Value))
+                            {
+                                ds.Properties.Add(new Property { Name = property.Name, Value = property.Value });
+                                isSaveAssignment = true;
+                            }
                         }
-                    }
-                    else
-                    {
-                        if (sProperty.Value != property.Value)
+                        else
                         {
-                            isSaveAssignment = true;
+                            if (sProperty.Value != property.Value)
+                            {
+                                isSaveAssignment = true;
+                            }
+                            sProperty.Value = property.Value;
                         }
-                        sProperty.Value = property.Value;
                     }
                 }
+                // Writes only when the provider name, the description or a property value differed, or
+                // a property was added.
+                if(isSaveAssignment)
+                    Save();
             }
-            // Writes only when the provider name, the description or a property value differed, or
-            // a property was added.
-            if(isSaveAssignment)
-                Save();
         }
     }   
 }
