@@ -1,0 +1,51 @@
+using System;
+using Xunit;
+
+namespace VALRELIO.Services.AccessGate.Common.Tests
+{
+    /// <summary>
+    /// The rules of the install helpers that hold without a database server, where Mono lets them
+    /// run.
+    /// </summary>
+    public class DatabaseClientTests
+    {
+        [Fact]
+        public void SqlClientRules()
+        {
+            using (var client = new SqlClient("sa", "pw", "master", "127.0.0.1"))
+            {
+                client.CreateUser("SA", "pw", "app");
+                Assert.False(client.CheckUser(""));
+            }
+            Assert.Equal("Data Source=db;Initial Catalog=app;User id=u;Password=p;", SqlClient.GetConnectString("db", "app", "u", "p"));
+        }
+
+        private const string OracleConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host=db)(port=1521)))(connect_data=(SERVER=db)(Service_name=orcl)));User Id=u;password=p;";
+
+        [Fact]
+        public void OracleGsqlClientRules()
+        {
+            using (var client = new OracleGsqlClient("orcl", "system", "pw", null))
+            {
+                Assert.Equal("localhost", client.Addr);
+                Assert.False(client.CheckUser(null));
+                Assert.Throws<ArgumentException>(() => client.CreateUser("a\"b", "pw", "USERS"));
+                Assert.Throws<ArgumentException>(() => client.CreateUser("app", "p\"w", "USERS"));
+            }
+            Assert.Equal(OracleConnectString, OracleGsqlClient.GetConnectString("db", "orcl", "u", "p"));
+        }
+
+        [Fact]
+        public void OracleClientRules()
+        {
+            using (var client = new OracleClient("orcl", "system", "pw", ""))
+            {
+                // CheckUser binds with AddWithValue, which Mono's OracleParameterCollection lacks.
+                Assert.Equal("localhost", client.Addr);
+                Assert.Throws<ArgumentException>(() => client.CreateUser("a\"b", "pw", "USERS"));
+                Assert.Throws<ArgumentException>(() => client.CreateUser("app", "p\"w", "USERS"));
+            }
+            Assert.Equal(OracleConnectString, OracleClient.GetConnectString("db", "orcl", "u", "p"));
+        }
+    }
+}
