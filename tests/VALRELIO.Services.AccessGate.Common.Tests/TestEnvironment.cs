@@ -12,7 +12,8 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
 {
     /// <summary>
     /// Installs as the installer does: a fresh install folder registered under the test's own
-    /// registry path (App.config), holding the shipped valrelio.config without its apps element.
+    /// registry path (App.config), holding the shipped valrelio.config without its apps element
+    /// (.NET Framework then reads Apps as null; Mono's XmlSerializer reads an empty list).
     /// </summary>
     internal static class TestEnvironment
     {
