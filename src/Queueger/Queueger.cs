@@ -86,7 +86,12 @@ namespace VALRELIO.Services.AccessGate.Common.Queueger
                 RollOver(path);
             }
             var text = msg.Exception != null ? msg.Exception.ToString() : msg.Text;
-            File.AppendAllText(path, string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}{3}", msg.Datetime, msg.Type, text, Environment.NewLine), Encoding.UTF8);
+            var entry = Encoding.UTF8.GetBytes(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}{3}", msg.Datetime, msg.Type, text, Environment.NewLine));
+            // Shared, since the services of one machine may log to the same file.
+            using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Write(entry, 0, entry.Length);
+            }
         }
 
         /// <summary>
