@@ -35,7 +35,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
              xm.AddNamespace("ns", root.NamespaceURI);
              // Only dataSource elements under ds/dataSources are read; Save takes this node list
              // again after every change.
-             dataSource = root.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource",xm);
+             dataSource = SelectDataSourceNodes();
 
        
         }
@@ -304,8 +304,13 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         private void Save()
         {
            _bizConfig.Save(FilePath);
-           dataSource = _bizConfig.DocumentElement.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource", xm);
+           dataSource = SelectDataSourceNodes();
            dataSourceList = null;
+        }
+
+        private XmlNodeList SelectDataSourceNodes()
+        {
+            return _bizConfig.DocumentElement.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource", xm);
         }
     }
 }

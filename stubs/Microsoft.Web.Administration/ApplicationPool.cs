@@ -33,14 +33,13 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class ApplicationPool : HostConfigElement
+    public class ApplicationPool : StartableElement
     {
         private readonly ApplicationPoolCollection pools;
 
         internal ApplicationPool(XElement element, ApplicationPoolCollection pools) : base(element)
         {
             this.pools = pools;
-            State = ObjectState.Stopped;
         }
 
         public string Name
@@ -48,17 +47,6 @@ namespace Microsoft.Web.Administration
             get { return Get("name"); }
         }
 
-        public ObjectState State { get; private set; }
-
-        public void Start()
-        {
-            State = ObjectState.Started;
-        }
-
-        public void Stop()
-        {
-            State = ObjectState.Stopped;
-        }
 
         public void Delete()
         {

@@ -28,6 +28,30 @@ namespace Microsoft.Web.Administration
         }
     }
 
+    /// <summary>
+    /// A site or pool. Running it is IIS's own work: this only keeps the state that Start and Stop
+    /// set, Stopped at first.
+    /// </summary>
+    public abstract class StartableElement : HostConfigElement
+    {
+        internal StartableElement(XElement element) : base(element)
+        {
+            State = ObjectState.Stopped;
+        }
+
+        public ObjectState State { get; private set; }
+
+        public void Start()
+        {
+            State = ObjectState.Started;
+        }
+
+        public void Stop()
+        {
+            State = ObjectState.Stopped;
+        }
+    }
+
     public abstract class HostConfigCollection<T> : IEnumerable<T> where T : HostConfigElement
     {
         private readonly XElement parent;

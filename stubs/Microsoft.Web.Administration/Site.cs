@@ -44,13 +44,12 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class Site : HostConfigElement
+    public class Site : StartableElement
     {
         internal Site(XElement element) : base(element)
         {
             Applications = new ApplicationCollection(element);
             ApplicationDefaults = new ApplicationDefaults(element);
-            State = ObjectState.Stopped;
         }
 
         public string Name
@@ -58,17 +57,6 @@ namespace Microsoft.Web.Administration
             get { return Get("name"); }
         }
 
-        public ObjectState State { get; private set; }
-
-        public void Start()
-        {
-            State = ObjectState.Started;
-        }
-
-        public void Stop()
-        {
-            State = ObjectState.Stopped;
-        }
 
         public bool ServerAutoStart
         {

@@ -32,6 +32,9 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             get { return Path.Combine(InstallPath, "valrelio.config"); }
         }
 
+        /// <summary>
+        /// Does nothing itself: the first call runs the static constructor, which installs.
+        /// </summary>
         public static void Install()
         {
         }
