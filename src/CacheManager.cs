@@ -354,7 +354,7 @@ namespace VALRELIO.Services.AccessGate.Common
         /// <returns></returns>
         public IEnumerable<T> GetOfType()
         {
-            return Cache.OfType<T>();
+            return Cache.Select(pair => pair.Value).OfType<T>();
         }
 
         /// <summary>

@@ -59,6 +59,17 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
         }
 
         [Fact]
+        public void GetOfTypeListsTheCachedValuesOfTOnly()
+        {
+            var other = new Uri("http://localhost/");
+            Cache.Set("listed", "listed value");
+            CacheManager<Uri>.Instance.Set("other", other);
+
+            Assert.Contains("listed value", Cache.GetOfType());
+            Assert.Equal(new[] { other }, CacheManager<Uri>.Instance.GetOfType());
+        }
+
+        [Fact]
         public void ValueStoredFromOneMethodIsNotFoundFromAnother()
         {
             StoreElsewhere();
