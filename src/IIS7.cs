@@ -14,7 +14,7 @@ namespace VALRELIO.Services.AccessGate.Common {
             // The pool takes the site's name and is committed together with the site. The site
             // will not start automatically.
             Site newsite = IisManager.Sites.Add(name, bindingProtocol, bindingInformation, physicalPath);
-            CreateApplicationPool(name);
+            CreateApplicationPool(name, false, runtimeVersion);
             newsite.ServerAutoStart = false;
             newsite.ApplicationDefaults.ApplicationPoolName = name;
             IisManager.CommitChanges();

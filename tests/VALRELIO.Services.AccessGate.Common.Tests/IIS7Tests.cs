@@ -29,7 +29,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
         private IIS7 CreatePortal()
         {
             var iis = new IIS7();
-            iis.Create("portal", "http", "*:8081:", "/srv/portal");
+            iis.Create("portal", "http", "*:8081:", "/srv/portal", "v2.0");
             return iis;
         }
 
@@ -46,7 +46,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             Assert.Equal("*:8081:", (string)binding.Attribute("bindingInformation"));
             Assert.Equal("/srv/portal", (string)site.Element("application").Element("virtualDirectory").Attribute("physicalPath"));
             var pool = Saved("add", "name", "portal");
-            Assert.Equal("v4.0", (string)pool.Attribute("managedRuntimeVersion"));
+            Assert.Equal("v2.0", (string)pool.Attribute("managedRuntimeVersion"));
             Assert.Equal("Classic", (string)pool.Attribute("managedPipelineMode"));
 
             new IIS7().Remove("portal");
