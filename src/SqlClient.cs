@@ -96,8 +96,8 @@ namespace VALRELIO.Services.AccessGate.Common
         /// <param name="databaseName"></param>
         public void ChangeDatabase(string databaseName)
         {
-            _con.ChangeDatabase(databaseName);
             Open();
+            _con.ChangeDatabase(databaseName);
         }
 
         /// <summary>
