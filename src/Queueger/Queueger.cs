@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -104,8 +103,9 @@ namespace VALRELIO.Services.AccessGate.Common.Queueger
                 case LogType.Daily:
                     return time.ToString("yyyy-MM-dd") + ".log";
                 case LogType.Weekly:
-                    var week = CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(time, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-                    return string.Format("{0:yyyy}-W{1:00}.log", time, week);
+                    // ISO 8601: a week is named by the year that holds its Thursday.
+                    var thursday = time.AddDays(3 - ((int)time.DayOfWeek + 6) % 7);
+                    return string.Format("{0:yyyy}-W{1:00}.log", thursday, (thursday.DayOfYear - 1) / 7 + 1);
                 case LogType.Monthly:
                     return time.ToString("yyyy-MM") + ".log";
                 default:
