@@ -91,7 +91,7 @@ namespace VALRELIO.Services.AccessGate.Common
         {
             get
             {
-                return Cache[cacheKey] as T;
+                return Cache[GetKey(cacheKey)] as T;
             }
         }
 

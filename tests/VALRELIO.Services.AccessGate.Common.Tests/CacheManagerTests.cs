@@ -18,6 +18,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
 
             Assert.True(Cache.Contains("job"));
             Assert.Equal("value", Cache.Get("job"));
+            Assert.Equal("value", Cache["job"]);
             Assert.Equal("value", Cache.Remove("job"));
             Assert.False(Cache.Contains("job"));
             Assert.Null(Cache.Get("job"));
