@@ -59,7 +59,7 @@ namespace VALRELIO.Services.AccessGate.Common
                     appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
                     if (appSettingNode == null)
                     {
-                        cfgDoc.CreateElement("appSettings");
+                        cfgDoc.DocumentElement.AppendChild(cfgDoc.CreateElement("appSettings"));
                         SaveConfigDoc();
                     }
 
@@ -85,8 +85,12 @@ namespace VALRELIO.Services.AccessGate.Common
             if (isRun)
                 return;
 
+            // Reads and changes take the same lock, so they never see a half-loaded document. A
+            // change still waiting for the timer is kept: the timer's save writes it to the file.
             lock (_lock)
             {
+                if (isNeedSave)
+                    return;
                 isRun = true;
                 try
                 {
@@ -116,14 +120,23 @@ namespace VALRELIO.Services.AccessGate.Common
         {
             // Disabled while saving so a slow write is not overlapped by the next tick.
             t.Enabled = false;
-            if (isNeedSave)
+            try
             {
-                // The flag is cleared before the write, so a change made during the save is picked
-                // up on the next tick.
-                isNeedSave = false;
-                SaveConfigDoc();
+                lock (_lock)
+                {
+                    if (isNeedSave)
+                    {
+                        // The flag is cleared once the write has succeeded, so a failed save is
+                        // tried again on the next tick.
+                        SaveConfigDoc();
+                        isNeedSave = false;
+                    }
+                }
             }
-            t.Enabled = true;
+            finally
+            {
+                t.Enabled = true;
+            }
         }
 
         public static AppSettingConfig Instance
@@ -136,7 +149,7 @@ namespace VALRELIO.Services.AccessGate.Common
 
         static void SaveConfigDoc()
         {
-            lock (new Object())
+            lock (_lock)
             {
                 XmlTextWriter writer = new XmlTextWriter(cfgFile, null);
                 writer.Formatting = Formatting.Indented;
@@ -163,15 +176,18 @@ namespace VALRELIO.Services.AccessGate.Common
         {
             get
             {
-                var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
-                if (appSettingNode == null)
-                    return "";
-                // The XPath starts with //, so the key is matched anywhere in the document, not
-                // only under appSettings.
-                var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
-                if (xmlAppSetting == null)
-                    return "";
-                return xmlAppSetting.GetAttribute("value");
+                lock (_lock)
+                {
+                    var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+                    if (appSettingNode == null)
+                        return "";
+                    // The XPath starts with //, so the key is matched anywhere in the document, not
+                    // only under appSettings.
+                    var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
+                    if (xmlAppSetting == null)
+                        return "";
+                    return xmlAppSetting.GetAttribute("value");
+                }
             }
         }
 
@@ -181,41 +197,45 @@ namespace VALRELIO.Services.AccessGate.Common
         /// </summary>
         public void SetAppSettingKey(string key, string value, bool saveAtOnce = false)
         {
-            var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
-            if (appSettingNode == null)
-                appSettingNode = cfgDoc.CreateElement("appSettings");
-
-            bool getup = false;
-
-            var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
-            if (xmlAppSetting != null)
+            lock (_lock)
             {
-                if (xmlAppSetting.GetAttribute("value") == value)
-                    getup = false;
+                var appSettingNode = cfgDoc.SelectSingleNode("//appSettings");
+                if (appSettingNode == null)
+                    appSettingNode = cfgDoc.DocumentElement.AppendChild(cfgDoc.CreateElement("appSettings"));
+
+                bool getup = false;
+
+                var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
+                if (xmlAppSetting != null)
+                {
+                    if (xmlAppSetting.GetAttribute("value") == value)
+                        getup = false;
+                    else
+                    {
+                        xmlAppSetting.SetAttribute("value", value);
+                        if (saveAtOnce)
+                        {
+                            SaveConfigDoc();
+                            return;
+                        }
+                        getup = true;
+                    }
+                }
                 else
                 {
-                    xmlAppSetting.SetAttribute("value", value);
+                    // A new key added without saveAtOnce is left to the timer, as a changed value
+                    // is.
+                    var xmlNode = cfgDoc.CreateElement("add");
+                    xmlNode.SetAttribute("key", key);
+                    xmlNode.SetAttribute("value", value);
+                    appSettingNode.AppendChild(xmlNode);
                     if (saveAtOnce)
-                    {
                         SaveConfigDoc();
-                        return;
-                    }
-                    getup = true;
+                    getup = !saveAtOnce;
                 }
+                if (getup)
+                    GetUp();
             }
-            else
-            {
-                // A new key added without saveAtOnce is left to the timer, as a changed value is.
-                var xmlNode = cfgDoc.CreateElement("add");
-                xmlNode.SetAttribute("key", key);
-                xmlNode.SetAttribute("value", value);
-                appSettingNode.AppendChild(xmlNode);
-                if (saveAtOnce)
-                    SaveConfigDoc();
-                getup = !saveAtOnce;
-            }
-            if (getup)
-                GetUp();
         }
     }
 

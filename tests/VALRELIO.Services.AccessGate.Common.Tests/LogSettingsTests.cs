@@ -58,7 +58,9 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             Assert.True(TestEnvironment.WaitFor(() => new[] { "MaximumFileSize", "BackLogFileCount", "IsInfoAndDebugLogEnabled" }.All(k => SavedValue(k) == AppSettingConfig.Instance[k])));
             Thread.Sleep(500);
 
+            // The reload that this save raises keeps the new key below, which waits for the timer.
             var key = "Key" + Guid.NewGuid().ToString("N");
+            AppSettingConfig.Instance.SetAppSettingKey(key + "Now", "0", true);
             AppSettingConfig.Instance.SetAppSettingKey(key, "1");
             Assert.Equal("1", AppSettingConfig.Instance[key]);
             Assert.True(TestEnvironment.WaitFor(() => SavedValue(key) == "1"));
@@ -69,6 +71,37 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             document.Save(SettingsFile);
 
             Assert.True(TestEnvironment.WaitFor(() => AppSettingConfig.Instance[key] == "2"));
+        }
+
+        [Fact]
+        public void AnAppSettingsElementIsAddedWhereTheFileHasNone()
+        {
+            var folder = TestEnvironment.NewFolder("appsettings");
+            var settingsName = "NoAppSettings" + Guid.NewGuid().ToString("N") + ".config";
+            var settingsPath = Path.Combine(ConfigConstString.ExecutablePath, settingsName);
+            File.WriteAllText(settingsPath, "<configuration />");
+            var namingConfig = Path.Combine(folder, "naming.config");
+            File.WriteAllText(namingConfig, "<configuration><appSettings file=\"" + settingsName + "\" /></configuration>");
+            var plainConfig = Path.Combine(folder, "plain.config");
+            File.WriteAllText(plainConfig, "<configuration />");
+            try
+            {
+                // The settings file that the app's config names gets one at start.
+                TestEnvironment.InNewDomain(namingConfig, () => AppSettingConfig.Instance.ToString());
+                Assert.NotNull(XDocument.Load(settingsPath).Root.Element("appSettings"));
+
+                // An app config without one gets it with its first key.
+                Assert.Equal("1", TestEnvironment.InNewDomain(plainConfig, () =>
+                {
+                    AppSettingConfig.Instance.SetAppSettingKey("Key", "1", true);
+                    AppDomain.CurrentDomain.SetData("result", AppSettingConfig.Instance["Key"]);
+                }));
+                Assert.Equal("1", (string)XDocument.Load(plainConfig).Root.Element("appSettings").Element("add").Attribute("value"));
+            }
+            finally
+            {
+                File.Delete(settingsPath);
+            }
         }
     }
 }

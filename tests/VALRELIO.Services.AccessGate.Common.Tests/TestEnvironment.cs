@@ -60,6 +60,25 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             return path;
         }
 
+        /// <summary>
+        /// Runs action in a new app domain of the test folder with the given config file, as a new
+        /// process of the app would, and returns what it left as the domain's "result" data.
+        /// </summary>
+        public static object InNewDomain(string configFile, CrossAppDomainDelegate action)
+        {
+            var setup = new AppDomainSetup { ApplicationBase = ConfigConstString.ExecutablePath, ConfigurationFile = configFile };
+            var domain = AppDomain.CreateDomain("new", null, setup);
+            try
+            {
+                domain.DoCallBack(action);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             var watch = Stopwatch.StartNew();
