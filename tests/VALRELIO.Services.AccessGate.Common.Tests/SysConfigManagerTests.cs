@@ -64,6 +64,17 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             Assert.Equal("", SysConfigManager.GetSqlProvider("DB2"));
         }
 
+        [Fact]
+        public void DefaultDataSourceWithoutPropertiesIsNotConfigured()
+        {
+            // A new domain, as the check's first pass is kept for the life of the process.
+            Assert.Equal(false, TestEnvironment.InNewDomain(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, () =>
+            {
+                SysConfigManager.Instance.DataService.Default.Properties.Clear();
+                AppDomain.CurrentDomain.SetData("result", SysConfigManager.Instance.IsInstalledDefaultDataService.Key);
+            }));
+        }
+
         private static DataSource DefaultWith(params Property[] properties)
         {
             return new DataSource
