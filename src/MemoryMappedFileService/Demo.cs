@@ -30,16 +30,17 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
 
         protected override void Start()
         {
-            System.Diagnostics.Process proc = new System.Diagnostics.Process();
-
-            // Runs the configured program with its configured arguments; the new process id is
-            // only printed.
-            proc.StartInfo.FileName = MemoryMappedAppServiceConfig.Run;
-            proc.StartInfo.Arguments = MemoryMappedAppServiceConfig.Param;
-
-            if (proc.Start())
+            using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
             {
-                Console.Write("启动进程Id:" + proc.Id);
+                // Runs the configured program with its configured arguments; the new process id is
+                // only printed.
+                proc.StartInfo.FileName = MemoryMappedAppServiceConfig.Run;
+                proc.StartInfo.Arguments = MemoryMappedAppServiceConfig.Param;
+
+                if (proc.Start())
+                {
+                    Console.Write("启动进程Id:" + proc.Id);
+                }
             }
         }
 

@@ -39,7 +39,9 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
             #region MyRegion
             this.PlatId = platId;
             this.PlatCode = platCode;
-            string sddlForm = "D:(A;OICI;GAFA;;;WD)(A;OICI;GRGWGXFA;;;AU)(A;OICI;GRGWGXFA;;;SY)(A;OICI;GRGWGXFA;;;BA)(A;OICI;GAFA;;;NU)";
+            // Signed-in users (services, web hosts, consoles), the system and administrators; not
+            // everyone, and not network logons.
+            string sddlForm = "D:(A;OICI;GRGWGXFA;;;AU)(A;OICI;GRGWGXFA;;;SY)(A;OICI;GRGWGXFA;;;BA)";
 
             bool createNew;
             try
@@ -52,6 +54,11 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 var mutexSecurity = new MutexSecurity();
                 mutexSecurity.SetSecurityDescriptorSddlForm(sddlForm);
                 this.mutex = new Mutex(true, this.MutexLockName, out createNew, mutexSecurity);
+                // Another process made it in between: this thread owns it only once it waits.
+                if (!createNew)
+                {
+                    this.mutex.WaitOne();
+                }
             }
 
             MemoryMappedFileSecurity mSecurity = new MemoryMappedFileSecurity();
@@ -60,7 +67,6 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
             this.mmf = MemoryMappedFile.CreateOrOpen(this.ServiceMapName, 1024, MemoryMappedFileAccess.ReadWrite, MemoryMappedFileOptions.None, mSecurity, HandleInheritability.Inheritable);
 
             MemoryMappedFileSecurity mappedFileSecurity = mmf.GetAccessControl();
-            var logger = new Queueger(ConfigConstString.LogRoot, LogType.Weekly);
             foreach (AccessRule<MemoryMappedFileRights> rule in mappedFileSecurity.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount)))
             {
                 logger.Write("user:" + rule.IdentityReference + "right:" + rule.Rights + "type:" + rule.AccessControlType, MsgType.Information);
@@ -463,11 +469,16 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                     {
                         if (status == StatusBehave.Stoped)
                         {
-                            this.DoOperationBehaveAsyn(OperationBehave.Start, null, null);
+                            this.DoOperationBehaveAsyn(OperationBehave.Start, null, callBackEndAction);
+                        }
+                        else if (callBackEndAction != null)
+                        {
+                            callBackEndAction(operation, status);
                         }
                     };
+                    // The stop and the start each wait for their own state; the restart needs no timer.
                     this.DoOperationBehaveAsyn(startOperation, null, callBackAfterAction1);
-                    break;
+                    return;
             }
 
             thread = new Thread((thread2) =>
@@ -491,6 +502,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
             {
                 _dequeueTimer.Change(-1, -1);
                 _dequeueTimer.Dispose();
+                _dequeueTimer = null;
             }
             try
             {
@@ -545,7 +557,11 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                         {
                             if (status == StatusBehave.Stoped)
                             {
-                                this.DoOperationBehaveSync(OperationBehave.Start, null, null);
+                                this.DoOperationBehaveSync(OperationBehave.Start, null, callBackEndAction);
+                            }
+                            else if (callBackEndAction != null)
+                            {
+                                callBackEndAction(operation, status);
                             }
                         };
                         this.DoOperationBehaveSync(stopOperation, null, callBackAfterAction1);
@@ -576,7 +592,9 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         private void CreateTimer(OperationBehave operationBehave, AutoResetEvent autoEvent, Action<OperationBehave, StatusBehave> callBackEndAction)
         {
             DateTime dt1 = DateTime.Now;
-            this._dequeueTimer = new Timer((a) =>
+            // Each operation stops its own timer: nested operations such as a restart run several.
+            Timer timer = null;
+            timer = new Timer((a) =>
             {
                 var myEvent = (AutoResetEvent)a;
                 try
@@ -589,7 +607,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                         this.Operation = OperationBehave.None;
                         this.StatusMsg = str;
                         this.logger.Write(str, MsgType.Warning);
-                        this._dequeueTimer.Change(-1, -1);
+                        timer.Change(-1, -1);
 
                         if (callBackEndAction != null)
                         {
@@ -609,7 +627,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                             if (this.Status == StatusBehave.Inserice)
                             {
                                 this.Operation = OperationBehave.None;
-                                this._dequeueTimer.Change(-1, -1);
+                                timer.Change(-1, -1);
                                 this.StatusMsg = "";
                                 if (callBackEndAction != null)
                                 {
@@ -626,7 +644,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                             if (this.Status == StatusBehave.Stoped)
                             {
                                 this.Operation = OperationBehave.None;
-                                this._dequeueTimer.Change(-1, -1);
+                                timer.Change(-1, -1);
                                 this.StatusMsg = "";
                                 if (callBackEndAction != null)
                                 {
@@ -640,11 +658,21 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 }
                 catch (Exception ex)
                 {
+                    // A restart's end callback may have begun the next operation, which disposed
+                    // this timer.
+                    if (timer == this._dequeueTimer)
+                    {
+                        timer.Change(-1, -1);
+                    }
+                    this.Status = StatusBehave.Abnormal;
                     this.Operation = OperationBehave.None;
+                    this.StatusMsg = string.Format("{1}[{0}]操作异常:{2}", operationBehave, this.ServiceName, ex.Message);
                     myEvent.Set();
                     this.logger.Write(ex, MsgType.Warning);
                 }
-            }, autoEvent, 10, 500);
+            }, autoEvent, Timeout.Infinite, 500);
+            this._dequeueTimer = timer;
+            timer.Change(10, 500);
         }
 
     }
@@ -688,19 +716,21 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 return;
             }
 
-            var pro = new Process();
-            pro.StartInfo.FileName = this.MemoryMappedAppServiceConfig.Run;
-            pro.StartInfo.Arguments = this.MemoryMappedAppServiceConfig.Param;
-            var logger = new Queueger(ConfigConstString.LogRoot, LogType.Weekly);
+            using (var pro = new Process())
+            using (var logger = new Queueger(ConfigConstString.LogRoot, LogType.Weekly))
+            {
+                pro.StartInfo.FileName = this.MemoryMappedAppServiceConfig.Run;
+                pro.StartInfo.Arguments = this.MemoryMappedAppServiceConfig.Param;
 
-            if (pro.Start())
-            {
-                logger.Write(("已启动服务进程（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
-                Console.Write("启动进程Id:" + pro.Id);
-            }
-            else
-            {
-                logger.Write(("启动服务进程失败（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
+                if (pro.Start())
+                {
+                    logger.Write(("已启动服务进程（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
+                    Console.Write("启动进程Id:" + pro.Id);
+                }
+                else
+                {
+                    logger.Write(("启动服务进程失败（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
+                }
             }
         }
 
