@@ -113,17 +113,14 @@ namespace VALRELIO.Services.AccessGate.Common
         [XmlAttribute("run")]
         public string Run
         {
-            get { return run; }
+            // The name is put in when read, since the config may list name after run.
+            get { return run == null ? null : run.Replace("@NAME", this.Name); }
             set
             {
                 var v = value.ToUpper();
                 if (v.Contains("$VALRELIO$"))
                 {
                     v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath); ;
-                }
-                if (v.Contains("@NAME"))
-                {
-                    v = v.Replace("@NAME", this.Name);
                 }
                 if (v.Contains("$PLATCODE$"))
                 {
@@ -141,17 +138,13 @@ namespace VALRELIO.Services.AccessGate.Common
         [XmlAttribute("param")]
         public string Param
         {
-            get { return _param; }
+            get { return _param == null ? null : _param.Replace("@NAME", this.Name); }
             set
             {
                 var v = value.ToUpper();
                 if (v.Contains("$VALRELIO$"))
                 {
                     v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath); ;
-                }
-                if (v.Contains("@NAME"))
-                {
-                    v = v.Replace("@NAME", this.Name);
                 }
                 if (v.Contains("$PLATCODE$"))
                 {

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace VALRELIO.Services.AccessGate.Common.Tests
@@ -22,6 +23,12 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
 
             Assert.Equal(TestEnvironment.InstallPath + "/BIN/Worker.EXE", service.Run);
             Assert.Equal("-P default -S valrelio-default", service.Param);
+
+            // Read from a config that lists name after run.
+            var config = (ServiceEngineConfig)new XmlSerializer(typeof(ServiceEngineConfig)).Deserialize(new StringReader(
+                "<serviceEngine><memoryMappedServices><add run=\"@name.exe\" param=\"-n @name\" name=\"Worker\" /></memoryMappedServices></serviceEngine>"));
+            Assert.Equal("Worker.EXE", config.MemoryMappedAppServices["Worker"].Run);
+            Assert.Equal("-N Worker", config.MemoryMappedAppServices["Worker"].Param);
         }
     }
 }
