@@ -41,7 +41,7 @@ namespace VALRELIO.Services.AccessGate.Common.Queueger
         /// <summary>
         /// Tab-separated time and text ending in a newline; type and exception are left out.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             return Datetime.ToString() + "\t" + Text + "\n";
         }
