@@ -22,6 +22,11 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
 
         private int period = 1000 * 60 * 1;
         private bool isStop = true;
+        /// <summary>
+        /// Held while the timer is started, stopped or re-armed, so a Stop is never undone by a
+        /// cycle that read the flag just before it.
+        /// </summary>
+        private readonly object timerLock = new object();
 
         /// <summary>
         /// 构造方法
@@ -41,8 +46,11 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
         /// </summary>
         public void Dispatch()
         {
-            dequeueTimer.Change(period, period);//开始轮循     
-            isStop = false;
+            lock (timerLock)
+            {
+                dequeueTimer.Change(period, period);//开始轮循     
+                isStop = false;
+            }
             GC.KeepAlive(dequeueTimer);
         }
 
@@ -51,8 +59,11 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
         /// </summary>
         public void Stop()
         {
-            dequeueTimer.Change(-1, -1);//停止轮循
-            isStop = true;
+            lock (timerLock)
+            {
+                dequeueTimer.Change(-1, -1);//停止轮循
+                isStop = true;
+            }
         }
 
         /// <summary>
@@ -80,9 +91,12 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
             }
 
             //重新开启定时器
-            if (!isStop)
+            lock (timerLock)
             {
-                dequeueTimer.Change(period, period);
+                if (!isStop)
+                {
+                    dequeueTimer.Change(period, period);
+                }
             }
         }
 
@@ -109,7 +123,11 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
 
         public void Dispose()
         {
-            this.dequeueTimer.Dispose();
+            lock (timerLock)
+            {
+                isStop = true;
+                this.dequeueTimer.Dispose();
+            }
         }
     }
 }
