@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
+using System.Text;
 
 namespace VALRELIO.Services.AccessGate.Common
 {
@@ -19,11 +21,6 @@ namespace VALRELIO.Services.AccessGate.Common
         public string Password { get; set; }
 
         public string InitialCatalog { get; set; }
-        /// <summary>
-        /// Values are formatted in as given, without quoting.
-        /// </summary>
-        private const string ConnectString = "Data Source={0};Initial Catalog={1};User id={2};Password={3};";
-
         private SqlConnection _con;
 
         /// <summary>
@@ -37,8 +34,14 @@ namespace VALRELIO.Services.AccessGate.Common
         public static string GetConnectString(string serverHost, string initialCatalog, string userId, string password)
         {
             // Example: ("localhost", "master", "u", "p") gives "Data Source=localhost;Initial
-            // Catalog=master;User id=u;Password=p;".
-            return string.Format(ConnectString, serverHost, initialCatalog, userId, password);
+            // Catalog=master;User id=u;Password=p;". A value holding a separator or a quote is
+            // quoted, so it can't end its own keyword or add another.
+            var builder = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "Data Source", serverHost);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "Initial Catalog", initialCatalog);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "User id", userId);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "Password", password);
+            return builder.Append(';').ToString();
         }
 
         /// <summary>
@@ -249,12 +252,12 @@ END");
 
         public void Dispose()
         {
-            // Close and Dispose run only when the connection is not already Closed.
+            // Close runs only when the connection is not already Closed; Dispose always runs.
             if (_con.State != ConnectionState.Closed)
             {
                 _con.Close();
-                _con.Dispose();
             }
+            _con.Dispose();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using Xunit;
 
 namespace VALRELIO.Services.AccessGate.Common.Tests
@@ -18,6 +19,9 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
                 Assert.False(client.CheckUser(""));
             }
             Assert.Equal("Data Source=db;Initial Catalog=app;User id=u;Password=p;", SqlClient.GetConnectString("db", "app", "u", "p"));
+            var quoted = new SqlConnectionStringBuilder(SqlClient.GetConnectString("db", "app", "u", "p;Initial Catalog=master"));
+            Assert.Equal("p;Initial Catalog=master", quoted.Password);
+            Assert.Equal("app", quoted.InitialCatalog);
         }
 
         private const string OracleConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host=db)(port=1521)))(connect_data=(SERVER=db)(Service_name=orcl)));User Id=u;password=p;";
