@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Data.OracleClient;
+using System.Text;
 
 namespace VALRELIO.Services.AccessGate.Common
 {
@@ -11,10 +13,10 @@ namespace VALRELIO.Services.AccessGate.Common
     public class OracleClient : IDisposable
     {
         /// <summary>
-        /// 连接的IP，端口default 1521，服务名，用户名，密码
+        /// 连接的IP，端口default 1521，服务名(用户名，密码由GetConnectString加入)
         /// </summary>
         const string ConnectString =
-            "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host={0})(port=1521)))(connect_data=(SERVER={0})(Service_name={1})));User Id={2};password={3};";
+            "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host={0})(port=1521)))(connect_data=(SERVER=DEDICATED)(Service_name={1})));";
 
         private OracleConnection _con;
 
@@ -26,10 +28,13 @@ namespace VALRELIO.Services.AccessGate.Common
 
         public static string GetConnectString(string serverHost, string serviceName, string userId, string password)
         {
-            // The host fills both Host and SERVER since both use {0}, and the port is fixed at
-            // 1521. For example, host db1 and service orcl give (Host=db1)(port=1521) and
-            // (SERVER=db1)(Service_name=orcl).
-            return string.Format(ConnectString, serverHost, serviceName, userId, password);
+            // The port is fixed at 1521 and the server is dedicated. For example, host db1 and
+            // service orcl give (Host=db1)(port=1521) and (SERVER=DEDICATED)(Service_name=orcl).
+            // A user or password holding a separator or a quote is quoted.
+            var builder = new StringBuilder(string.Format(ConnectString, serverHost, serviceName));
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "User Id", userId);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "password", password);
+            return builder.Append(';').ToString();
         }
 
         public OracleClient(string dataSource, string userId, string password, string addr = "localhost", string tableSpaceName = "system")
@@ -70,10 +75,12 @@ namespace VALRELIO.Services.AccessGate.Common
 
         public object ExecuteScalar(string sqlStr)
         {
-            var cmd = CreateDbCommand();
-            cmd.CommandType = CommandType.Text;
-            cmd.CommandText = sqlStr;
-            return cmd.ExecuteScalar();
+            using (var cmd = CreateDbCommand())
+            {
+                cmd.CommandType = CommandType.Text;
+                cmd.CommandText = sqlStr;
+                return cmd.ExecuteScalar();
+            }
         }
 
         OracleCommand CreateDbCommand()
@@ -198,7 +205,7 @@ CREATE PROCEDURE,CREATE TRIGGER,CREATE TYPE,CREATE OPERATOR,CREATE INDEXTYPE to 
 BEGIN
 	declare num number default 0;
 	begin
-		select count(1) into num from user_tables where table_name = upper(table_name);
+		select count(1) into num from user_tables where table_name = upper(ExistsTable.table_name);
 		if num > 0 then isExists := 1;else isExists := 0;	end if;
 	end;
 	return isExists;
@@ -208,12 +215,12 @@ END ExistsTable;");
 
         public void Dispose()
         {
-            // Closes and disposes only when the connection is not already closed.
+            // Closes only when the connection is not already closed; disposes it either way.
             if (_con.State != ConnectionState.Closed)
             {
                 _con.Close();
-                _con.Dispose();
             }
+            _con.Dispose();
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Data;
+using System.Data.Common;
+using System.Text;
 using VALRELIO.Runtime.GSql.Client;
 using VALRELIO.Runtime.GSql.Client.ADO;
 
@@ -13,10 +15,10 @@ namespace VALRELIO.Services.AccessGate.Common
     public class OracleGsqlClient : IDisposable
     {
         /// <summary>
-        /// Placeholders: {0} host (also used for SERVER), {1} service name, {2} user, {3} password.
-        /// The port is fixed at 1521.
+        /// Placeholders: {0} host, {1} service name; GetConnectString adds the user and password.
+        /// The port is fixed at 1521 and the server is dedicated.
         /// </summary>
-        private const string ConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host={0})(port=1521)))(connect_data=(SERVER={0})(Service_name={1})));User Id={2};password={3};";
+        private const string ConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host={0})(port=1521)))(connect_data=(SERVER=DEDICATED)(Service_name={1})));";
 
         private GSqlConnection _con;
 
@@ -32,8 +34,11 @@ namespace VALRELIO.Services.AccessGate.Common
 
         public static string GetConnectString(string serverHost, string serviceName, string userId, string password)
         {
-            return string.Format(ConnectString, serverHost, serviceName,
-                userId, password);
+            // A user or password holding a separator or a quote is quoted.
+            var builder = new StringBuilder(string.Format(ConnectString, serverHost, serviceName));
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "User Id", userId);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "password", password);
+            return builder.Append(';').ToString();
         }
 
         /// <summary>
@@ -253,7 +258,7 @@ namespace VALRELIO.Services.AccessGate.Common
         /// </summary>
         public void InitGsql()
         {
-            ExecuteScalar("CREATE OR REPLACE FUNCTION ExistsTable(table_name in varchar2) return number IS\tisExists number;\r\nBEGIN\r\n\tdeclare num number default 0;\r\n\tbegin\r\n\t\tselect count(1) into num from user_tables where table_name = upper(table_name);\r\n\t\tif num > 0 then isExists := 1;else isExists := 0;\tend if;\r\n\tend;\r\n\treturn isExists;\r\nEND ExistsTable;");
+            ExecuteScalar("CREATE OR REPLACE FUNCTION ExistsTable(table_name in varchar2) return number IS\tisExists number;\r\nBEGIN\r\n\tdeclare num number default 0;\r\n\tbegin\r\n\t\tselect count(1) into num from user_tables where table_name = upper(ExistsTable.table_name);\r\n\t\tif num > 0 then isExists := 1;else isExists := 0;\tend if;\r\n\tend;\r\n\treturn isExists;\r\nEND ExistsTable;");
         }
 
         public void Dispose()
@@ -261,8 +266,8 @@ namespace VALRELIO.Services.AccessGate.Common
             if (_con.State != ConnectionState.Closed)
             {
                 _con.Close();
-                _con.Dispose();
             }
+            _con.Dispose();
         }
     }
 }

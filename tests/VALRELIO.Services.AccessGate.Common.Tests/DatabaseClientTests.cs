@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.Data.SqlClient;
 using Xunit;
 
@@ -24,7 +25,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
             Assert.Equal("app", quoted.InitialCatalog);
         }
 
-        private const string OracleConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host=db)(port=1521)))(connect_data=(SERVER=db)(Service_name=orcl)));User Id=u;password=p;";
+        private const string OracleConnectString = "Data Source=(Description=(Address_list=(Address=(Protocol=TCP)(Host=db)(port=1521)))(connect_data=(SERVER=DEDICATED)(Service_name=orcl)));User Id=u;password=p;";
 
         [Fact]
         public void OracleGsqlClientRules()
@@ -37,6 +38,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
                 Assert.Throws<ArgumentException>(() => client.CreateUser("app", "p\"w", "USERS"));
             }
             Assert.Equal(OracleConnectString, OracleGsqlClient.GetConnectString("db", "orcl", "u", "p"));
+            Assert.Equal("p;x", new DbConnectionStringBuilder { ConnectionString = OracleGsqlClient.GetConnectString("db", "orcl", "u", "p;x") }["password"]);
         }
 
         [Fact]
@@ -50,6 +52,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tests
                 Assert.Throws<ArgumentException>(() => client.CreateUser("app", "p\"w", "USERS"));
             }
             Assert.Equal(OracleConnectString, OracleClient.GetConnectString("db", "orcl", "u", "p"));
+            Assert.Equal("p;x", new DbConnectionStringBuilder { ConnectionString = OracleClient.GetConnectString("db", "orcl", "u", "p;x") }["password"]);
         }
     }
 }
