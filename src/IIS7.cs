@@ -8,7 +8,16 @@ namespace VALRELIO.Services.AccessGate.Common {
     /// </summary>
     [Obsolete("该IIS控制方法在站点部署在IIS Express 上运行时，存在问题或不可用。")]
     public class IIS7 : InterfaceIIS {
-        private ServerManager IisManager = new ServerManager(false, @"%systemroot%\System32\inetsrv\config\applicationHost.config");
+        private const string ApplicationHostConfigPath = @"%systemroot%\System32\inetsrv\config\applicationHost.config";
+        private ServerManager IisManager = new ServerManager(false, ApplicationHostConfigPath);
+
+        /// <summary>
+        /// A committed manager's configuration is read-only, so the next change goes to a new one.
+        /// </summary>
+        private void CommitChanges() {
+            IisManager.CommitChanges();
+            IisManager = new ServerManager(false, ApplicationHostConfigPath);
+        }
 
         public void Create(string name, string bindingProtocol, string bindingInformation, string physicalPath, string runtimeVersion = "v4.0") {
             // The pool takes the site's name and is committed together with the site. The site
@@ -17,7 +26,7 @@ namespace VALRELIO.Services.AccessGate.Common {
             CreateApplicationPool(name, false, runtimeVersion);
             newsite.ServerAutoStart = false;
             newsite.ApplicationDefaults.ApplicationPoolName = name;
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void Remove(string siteName) {
@@ -33,7 +42,7 @@ namespace VALRELIO.Services.AccessGate.Common {
                 pool.Delete();
             }
 
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void Stop(string siteName) {
@@ -49,7 +58,7 @@ namespace VALRELIO.Services.AccessGate.Common {
                 pool.Stop();
             }
 
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void Start(string siteName) {
@@ -65,7 +74,7 @@ namespace VALRELIO.Services.AccessGate.Common {
                 pool.Start();
             }
 
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void Reset(string siteName) {
@@ -87,7 +96,7 @@ namespace VALRELIO.Services.AccessGate.Common {
             newpool.AutoStart = true;
 
             if (isSave) {
-                IisManager.CommitChanges();
+                CommitChanges();
             }
         }
 
@@ -103,7 +112,7 @@ namespace VALRELIO.Services.AccessGate.Common {
                 }
                 app.ApplicationPoolName = applicationPoolName;
             }
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void CreateVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
@@ -119,7 +128,7 @@ namespace VALRELIO.Services.AccessGate.Common {
             }
 
             app.VirtualDirectories.Add(path, physicalPath);
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         public void ModifyVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
@@ -134,7 +143,7 @@ namespace VALRELIO.Services.AccessGate.Common {
             }
 
             app.VirtualDirectories[path].PhysicalPath = physicalPath;
-            IisManager.CommitChanges();
+            CommitChanges();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@
 // applicationHost.config.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -30,25 +31,35 @@ namespace Microsoft.Web.Administration
 
     /// <summary>
     /// A site or pool. Running it is IIS's own work: this only keeps the state that Start and Stop
-    /// set, Stopped at first.
+    /// set, Stopped at first. As in IIS, the state belongs to the server, so every ServerManager
+    /// over the same file sees it.
     /// </summary>
     public abstract class StartableElement : HostConfigElement
     {
+        private static readonly ConcurrentDictionary<string, ObjectState> States = new ConcurrentDictionary<string, ObjectState>();
+
         internal StartableElement(XElement element) : base(element)
         {
-            State = ObjectState.Stopped;
         }
 
-        public ObjectState State { get; private set; }
+        private string StateKey
+        {
+            get { return Element.Document.Annotation<string>() + "|" + Element.Name.LocalName + "|" + Get("name").ToUpperInvariant(); }
+        }
+
+        public ObjectState State
+        {
+            get { ObjectState state; return States.TryGetValue(StateKey, out state) ? state : ObjectState.Stopped; }
+        }
 
         public void Start()
         {
-            State = ObjectState.Started;
+            States[StateKey] = ObjectState.Started;
         }
 
         public void Stop()
         {
-            State = ObjectState.Stopped;
+            States[StateKey] = ObjectState.Stopped;
         }
     }
 

@@ -21,6 +21,7 @@ namespace Microsoft.Web.Administration
             this.readOnly = readOnly;
             path = Environment.ExpandEnvironmentVariables(applicationHostConfigurationPath).Replace('\\', Path.DirectorySeparatorChar);
             document = File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("configuration"));
+            document.AddAnnotation(Path.GetFullPath(path));
             var host = Child(document.Root, "system.applicationHost");
             ApplicationPools = new ApplicationPoolCollection(Child(host, "applicationPools"));
             Sites = new SiteCollection(Child(host, "sites"));
@@ -31,7 +32,8 @@ namespace Microsoft.Web.Administration
         public ApplicationPoolCollection ApplicationPools { get; }
 
         /// <summary>
-        /// Writes every change back to the file.
+        /// Writes every change back to the file. The configuration is read-only from then on: a
+        /// further change needs a new ServerManager.
         /// </summary>
         public void CommitChanges()
         {
@@ -41,6 +43,10 @@ namespace Microsoft.Web.Administration
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             document.Save(path);
+            document.Changing += (sender, e) =>
+            {
+                throw new InvalidOperationException("The configuration was committed and is read-only; use a new ServerManager.");
+            };
         }
 
         internal static XElement Child(XElement parent, string name)
