@@ -17,8 +17,8 @@ namespace VALRELIO.Services.AccessGate.Common {
         static IISManager() {
             int iisType = GetLocalIISType();
 
-            // Versions 5 and 6 use IIS6 and 7 uses IISWMI. Any other value, including 0 (no
-            // server), leaves Instance null.
+            // Versions 5 and 6 use IIS6, and 7 and later (8, 10) use IISWMI. Any other value,
+            // including 0 (no server), leaves Instance null.
             switch (iisType) {
                 case 5:
                 case 6:
@@ -28,6 +28,9 @@ namespace VALRELIO.Services.AccessGate.Common {
                     iis = new IISWMI();
                     break;
                 default:
+                    if (iisType > 7) {
+                        iis = new IISWMI();
+                    }
                     break;
             }
         }
