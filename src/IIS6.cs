@@ -8,8 +8,16 @@ using System.Text.RegularExpressions;
 
 namespace VALRELIO.Services.AccessGate.Common {
     public class IIS6 : InterfaceIIS {
-        private readonly DirectoryEntry _rootEntry;
-        private string entPath = null;
+        /// <summary>
+        /// The w3svc root of HostName, bound with the credentials set at the time of use.
+        /// </summary>
+        private DirectoryEntry _rootEntry {
+            get { return GetDirectoryEntry(entPath); }
+        }
+
+        private string entPath {
+            get { return string.Format("IIS://{0}/w3svc", this.HostName); }
+        }
         /// <summary>
         /// 站点所在的主机名，默认localhost
         /// </summary>
@@ -19,11 +27,6 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         public IIS6() {
             HostName = "localhost";
-            // entPath and _rootEntry are fixed here. UserName is still null at this point, so
-            // _rootEntry binds without credentials, and setting HostName later does not move
-            // either of them.
-            entPath = string.Format("IIS://{0}/w3svc", this.HostName);
-            _rootEntry = GetDirectoryEntry(entPath);
         }
 
         /// <summary>
@@ -31,11 +34,12 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// to bindStr. Sites with null bindings are ignored, and an empty tree gives true.
         /// </summary>
         private bool Contains(string bindStr) {
-            var rootEntry = GetDirectoryEntry(entPath);
-            var ret = rootEntry.Children.Cast<DirectoryEntry>()
-                .All(child => child.SchemaClassName != "IIsWebServer" || child.Properties["ServerBindings"].Value == null ||
-                              child.Properties["ServerBindings"].Value.ToString() != bindStr);
-            return ret;
+            using (var rootEntry = GetDirectoryEntry(entPath)) {
+                var ret = rootEntry.Children.Cast<DirectoryEntry>()
+                    .All(child => child.SchemaClassName != "IIsWebServer" || child.Properties["ServerBindings"].Value == null ||
+                                  child.Properties["ServerBindings"].Value.ToString() != bindStr);
+                return ret;
+            }
         }
 
         /// <summary>
@@ -57,12 +61,12 @@ namespace VALRELIO.Services.AccessGate.Common {
         }
 
         /// <summary>
-        /// siteName is used as a regex pattern, so partial matches count and metacharacters take
-        /// effect; "web" matches a comment of "myweb". Bindings are tested before ServerComment,
-        /// the first site in enumeration order wins, and the method throws when nothing matches.
+        /// siteName must equal a site's whole bindings or ServerComment; "web" does not match a
+        /// comment of "myweb". Bindings are tested before ServerComment, the first site in
+        /// enumeration order wins, and the method throws when nothing matches.
         /// </summary>
         private string GetWebSiteId(string siteName) {
-            var regex = new Regex(siteName);
+            var regex = new Regex("^" + Regex.Escape(siteName) + "$");
 
             foreach (DirectoryEntry obj in _rootEntry.Children) {
                 if (obj.SchemaClassName.Equals("IIsWebServer")) {
@@ -238,8 +242,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void CreateApplicationPool(string name, bool isSave = false, string runtimeVersion = "v4.0") {
             DirectoryEntry newpool;
 
-            // This entry binds directly, without the stored credentials.
-            DirectoryEntry pools = new DirectoryEntry(entPath + "/AppPools");
+            DirectoryEntry pools = GetDirectoryEntry(entPath + "/AppPools");
             newpool = pools.Children.Add(name, "IIsApplicationPool");
 
             newpool.Properties["WAMUserName"][0] = UserName;
@@ -255,7 +258,8 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         /// <summary>
         /// Creates a directory under the site's Root and makes it an application, allowing read and
-        /// write with execute, script and logging off. The child is committed before the parent.
+        /// write with execute, script and logging off, in applicationPoolName when one is given.
+        /// The child is committed before the parent.
         /// </summary>
         public void AddApplication(string siteName, string path, string physicalPath, string applicationPoolName = null) {
             DirectoryEntry newDir;
@@ -266,6 +270,9 @@ namespace VALRELIO.Services.AccessGate.Common {
 
             newDir = parent.Children.Add(path, "IIsWebVirtualDir");
             newDir.Invoke("AppCreate", new object[] { true });
+            if (!string.IsNullOrEmpty(applicationPoolName)) {
+                newDir.Properties["AppPoolId"][0] = applicationPoolName;
+            }
 
             newDir.Properties["Path"][0] = physicalPath;
             newDir.Properties["AccessRead"][0] = true;
@@ -329,6 +336,8 @@ namespace VALRELIO.Services.AccessGate.Common {
             DirectoryEntry directory;
             try {
                 directory = GetDirectoryEntry(path);
+                // The entry binds only when first used; this binds it, so a missing path throws here.
+                directory.RefreshCache();
             } catch (System.Runtime.InteropServices.COMException) {
                 return -1;
             }
@@ -363,18 +372,20 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void StartIIS() {
             // IISADMIN is started before W3SVC. Services already running or starting are left
             // alone, and Start does not wait.
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            ctl.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN")) {
+                ctl.Refresh();
 
-            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
-                ctl.Start();
+                if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                    ctl.Start();
+                }
             }
 
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl2.Refresh();
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl2.Refresh();
 
-            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
-                ctl2.Start();
+                if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                    ctl2.Start();
+                }
             }
         }
         /// <summary>
@@ -382,18 +393,20 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// </summary>
         public void StopIIS() {
             // Same order as StartIIS. Stop returns without waiting, which is why ResetIIS polls.
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            ctl.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN")) {
+                ctl.Refresh();
 
-            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
-                ctl.Stop();
+                if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                    ctl.Stop();
+                }
             }
 
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl2.Refresh();
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl2.Refresh();
 
-            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
-                ctl2.Stop();
+                if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                    ctl2.Stop();
+                }
             }
         }
 
@@ -408,13 +421,19 @@ namespace VALRELIO.Services.AccessGate.Common {
             System.Threading.AutoResetEvent autoEvent = new System.Threading.AutoResetEvent(false);
             System.Threading.Timer myTimer = new System.Threading.Timer(TimerProc, autoEvent, 0, 100);
             bool isStop = autoEvent.WaitOne(10000, false);
+            // The timer is disposed either way, and the event once no callback runs any more.
+            using (var disposed = new System.Threading.ManualResetEvent(false)) {
+                if (myTimer.Dispose(disposed)) {
+                    disposed.WaitOne();
+                }
+            }
+            autoEvent.Dispose();
             if (isStop) {
-                myTimer.Dispose();
-                autoEvent.Dispose();
                 StartIIS();
             } else {
                 var info = new System.Diagnostics.ProcessStartInfo("iisreset") { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
-                System.Diagnostics.Process.Start(info);
+                using (System.Diagnostics.Process.Start(info)) {
+                }
             }
         }
 
@@ -427,13 +446,14 @@ namespace VALRELIO.Services.AccessGate.Common {
             // Stopped.
             System.Threading.AutoResetEvent autoEvent = (System.Threading.AutoResetEvent)state;
 
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl.Refresh();
-            ctl2.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN"))
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl.Refresh();
+                ctl2.Refresh();
 
-            if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
-                autoEvent.Set();
+                if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
+                    autoEvent.Set();
+                }
             }
         }
 

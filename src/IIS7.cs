@@ -188,18 +188,20 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// </summary>
         public void StartIIS() {
             // IISADMIN starts before W3SVC, and services already running or starting are skipped.
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            ctl.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN")) {
+                ctl.Refresh();
 
-            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
-                ctl.Start();
+                if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                    ctl.Start();
+                }
             }
 
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl2.Refresh();
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl2.Refresh();
 
-            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
-                ctl2.Start();
+                if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Running && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StartPending) {
+                    ctl2.Start();
+                }
             }
         }
         /// <summary>
@@ -207,18 +209,20 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// </summary>
         public void StopIIS() {
             // Stops both services without waiting for them.
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            ctl.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN")) {
+                ctl.Refresh();
 
-            if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
-                ctl.Stop();
+                if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                    ctl.Stop();
+                }
             }
 
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl2.Refresh();
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl2.Refresh();
 
-            if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
-                ctl2.Stop();
+                if (ctl2.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status != System.ServiceProcess.ServiceControllerStatus.StopPending) {
+                    ctl2.Stop();
+                }
             }
         }
 
@@ -232,13 +236,19 @@ namespace VALRELIO.Services.AccessGate.Common {
             System.Threading.AutoResetEvent autoEvent = new System.Threading.AutoResetEvent(false);
             System.Threading.Timer myTimer = new System.Threading.Timer(TimerProc, autoEvent, 0, 100);
             bool isStop = autoEvent.WaitOne(10000, false);
+            // The timer is disposed either way, and the event once no callback runs any more.
+            using (var disposed = new System.Threading.ManualResetEvent(false)) {
+                if (myTimer.Dispose(disposed)) {
+                    disposed.WaitOne();
+                }
+            }
+            autoEvent.Dispose();
             if (isStop) {
-                myTimer.Dispose();
-                autoEvent.Dispose();
                 StartIIS();
             } else {
                 var info = new System.Diagnostics.ProcessStartInfo("iisreset") { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
-                System.Diagnostics.Process.Start(info);
+                using (System.Diagnostics.Process.Start(info)) {
+                }
             }
         }
 
@@ -249,13 +259,14 @@ namespace VALRELIO.Services.AccessGate.Common {
         private void TimerProc(object state) {
             System.Threading.AutoResetEvent autoEvent = (System.Threading.AutoResetEvent)state;
 
-            var ctl = new System.ServiceProcess.ServiceController("IISADMIN");
-            var ctl2 = new System.ServiceProcess.ServiceController("W3SVC");
-            ctl.Refresh();
-            ctl2.Refresh();
+            using (var ctl = new System.ServiceProcess.ServiceController("IISADMIN"))
+            using (var ctl2 = new System.ServiceProcess.ServiceController("W3SVC")) {
+                ctl.Refresh();
+                ctl2.Refresh();
 
-            if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
-                autoEvent.Set();
+                if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped && ctl2.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
+                    autoEvent.Set();
+                }
             }
         }
 

@@ -224,7 +224,7 @@ namespace VALRELIO.Services.AccessGate.Common
             var appPool = new ManagementObject(string.Format("\\\\.\\root\\WebAdministration:ApplicationPool.Name='{0}'", name));
             appPool.SetPropertyValue("ManagedRuntimeVersion", runtimeVersion);
             appPool.SetPropertyValue("Enable32BitAppOnWin64",@"True");//支持32位系统
-            appPool.SetPropertyValue("managedPipelineMode",  @"1");//将托管管道模式 为 集成
+            appPool.SetPropertyValue("managedPipelineMode",  @"0");//将托管管道模式 为 集成(0集成,1经典)
             
             appPool.Put();
         }
@@ -305,8 +305,11 @@ namespace VALRELIO.Services.AccessGate.Common
             // whose path starts with it under the given application path.
             var objectQuery = new ObjectQuery(String.Format("select * from virtualDirectory where sitename='{0}' and Path like '{1}%' and ApplicationPath='{2}'", siteName, path, applicationPath));
 
-            var query = new ManagementObjectSearcher(scope, objectQuery);
-            return query.Get().Count;
+            using (var query = new ManagementObjectSearcher(scope, objectQuery))
+            using (var results = query.Get())
+            {
+                return results.Count;
+            }
         }
 
         public int GetApplicationCount(string siteName, string path = "/")
@@ -316,8 +319,11 @@ namespace VALRELIO.Services.AccessGate.Common
 
             var objectQuery = new ObjectQuery(String.Format("select * from application where sitename='{0}' and Path like '{1}%'", siteName, path));
 
-            var query = new ManagementObjectSearcher(scope, objectQuery);
-            return query.Get().Count;
+            using (var query = new ManagementObjectSearcher(scope, objectQuery))
+            using (var results = query.Get())
+            {
+                return results.Count;
+            }
         }
 
         public int GetNextVirtualDirIndex(string siteName)
@@ -335,29 +341,37 @@ namespace VALRELIO.Services.AccessGate.Common
         public void StartIIS()
         {
             // Starts IISADMIN before W3SVC; a service already running or starting is left alone.
-            var serverAdmin = new ServiceController("IISADMIN");
-            serverAdmin.Refresh();
-            if (serverAdmin.Status != ServiceControllerStatus.Running && serverAdmin.Status != ServiceControllerStatus.StartPending)
-                serverAdmin.Start();
+            using (var serverAdmin = new ServiceController("IISADMIN"))
+            {
+                serverAdmin.Refresh();
+                if (serverAdmin.Status != ServiceControllerStatus.Running && serverAdmin.Status != ServiceControllerStatus.StartPending)
+                    serverAdmin.Start();
+            }
 
-            var world = new ServiceController("W3SVC");
-            world.Refresh();
-            if (world.Status != ServiceControllerStatus.Running && world.Status != ServiceControllerStatus.StartPending)
-                world.Start();
+            using (var world = new ServiceController("W3SVC"))
+            {
+                world.Refresh();
+                if (world.Status != ServiceControllerStatus.Running && world.Status != ServiceControllerStatus.StartPending)
+                    world.Start();
+            }
         }
 
         public void StopIIS()
         {
             // Stops IISADMIN, then W3SVC; a service already stopped or stopping is left alone.
-            var serverAdmin = new ServiceController("IISADMIN");
-            serverAdmin.Refresh();
-            if (serverAdmin.Status != ServiceControllerStatus.Stopped && serverAdmin.Status != ServiceControllerStatus.StopPending)
-                serverAdmin.Stop();
+            using (var serverAdmin = new ServiceController("IISADMIN"))
+            {
+                serverAdmin.Refresh();
+                if (serverAdmin.Status != ServiceControllerStatus.Stopped && serverAdmin.Status != ServiceControllerStatus.StopPending)
+                    serverAdmin.Stop();
+            }
 
-            var world = new ServiceController("W3SVC");
-            world.Refresh();
-            if (world.Status != ServiceControllerStatus.Stopped && world.Status != ServiceControllerStatus.StopPending)
-                world.Stop();
+            using (var world = new ServiceController("W3SVC"))
+            {
+                world.Refresh();
+                if (world.Status != ServiceControllerStatus.Stopped && world.Status != ServiceControllerStatus.StopPending)
+                    world.Stop();
+            }
         }
 
         public void ResetIIS()
@@ -369,17 +383,25 @@ namespace VALRELIO.Services.AccessGate.Common
             var t = new Timer(TimerProc, signal, 0, 100);
             // If both are not stopped within 10 seconds, it falls back to running iisreset with a
             // hidden window.
-            if (!signal.WaitOne(10000, false))
+            bool isStop = signal.WaitOne(10000, false);
+            // The timer is disposed either way, before StartIIS so polling ends before the
+            // restart, and the event once no callback runs any more.
+            using (var disposed = new ManualResetEvent(false))
+            {
+                if (t.Dispose(disposed))
+                    disposed.WaitOne();
+            }
+            signal.Dispose();
+            if (!isStop)
             {
                 //通过命令重启IIS
                 var info = new ProcessStartInfo("iisreset") { WindowStyle = ProcessWindowStyle.Hidden };
-                Process.Start(info);
+                using (Process.Start(info))
+                {
+                }
             }
             else
             {
-                // The timer is disposed before StartIIS so polling ends before the restart.
-                t.Dispose();
-                signal.Dispose();
                 StartIIS();
             }
         }
@@ -392,15 +414,16 @@ namespace VALRELIO.Services.AccessGate.Common
         {
             var signal = (AutoResetEvent)state;
 
-            var serverAdmin = new ServiceController("IISADMIN");
-            var world = new ServiceController("W3SVC");
+            using (var serverAdmin = new ServiceController("IISADMIN"))
+            using (var world = new ServiceController("W3SVC"))
+            {
+                serverAdmin.Refresh();
+                world.Refresh();
 
-            serverAdmin.Refresh();
-            world.Refresh();
-
-            // Both services must be Stopped; StopPending does not count.
-            if (serverAdmin.Status == ServiceControllerStatus.Stopped && world.Status == ServiceControllerStatus.Stopped)
-                signal.Set();
+                // Both services must be Stopped; StopPending does not count.
+                if (serverAdmin.Status == ServiceControllerStatus.Stopped && world.Status == ServiceControllerStatus.Stopped)
+                    signal.Set();
+            }
         }
 
         #endregion
