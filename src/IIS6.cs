@@ -336,7 +336,8 @@ namespace VALRELIO.Services.AccessGate.Common {
             DirectoryEntry directory;
             try {
                 directory = GetDirectoryEntry(path);
-                // The entry binds only when first used; this binds it, so a missing path throws here.
+                // The entry binds only when first used; this binds it, so a missing path throws
+                // here.
                 directory.RefreshCache();
             } catch (System.Runtime.InteropServices.COMException) {
                 return -1;

@@ -476,7 +476,8 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                             callBackEndAction(operation, status);
                         }
                     };
-                    // The stop and the start each wait for their own state; the restart needs no timer.
+                    // The stop and the start each wait for their own state; the restart needs no
+                    // timer.
                     this.DoOperationBehaveAsyn(startOperation, null, callBackAfterAction1);
                     return;
             }

@@ -249,8 +249,8 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     var ds = this.DataService.Default;
                     re = new KeyValuePair<bool, string>(ds != null ? true : false, ds != null ? "" : "default数据源不存在");
                     if (ds == null) return re;
-                    // PASSWORD may be empty. Any other empty property, or none at all, counts as not
-                    // initialized.
+                    // PASSWORD may be empty. Any other empty property, or none at all, counts as
+                    // not initialized.
                     if (ds.PropertyDictionary == null || ds.PropertyDictionary.Where(kv => kv.Key != ConfigValue.DataBaseConstStr.PASSWORD).Any(kv => string.IsNullOrEmpty(kv.Value)))
                     {
                         re = new KeyValuePair<bool, string>(false, "default数据源未正确配置或系统未完成初始化");

@@ -129,8 +129,9 @@ namespace VALRELIO.Services.AccessGate.Common.Tools
                             System.IO.Directory.CreateDirectory(aimPath);
                         var aimFilePath = aimPath + Path.GetFileName(file);
                         File.Copy(file,aimFilePath , true);
-                        // Each copied file keeps its own attributes and is marked NotContentIndexed;
-                        // SetAttributes can't compress a file, so Compressed is ignored.
+                        // Each copied file keeps its own attributes and is marked
+                        // NotContentIndexed; SetAttributes can't compress a file, so Compressed is
+                        // ignored.
                         File.SetAttributes(aimFilePath, File.GetAttributes(aimFilePath) | FileAttributes.Compressed | FileAttributes.NotContentIndexed);
                     }
                 }
