@@ -61,7 +61,7 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
         {
             lock (timerLock)
             {
-                dequeueTimer.Change(-1, -1);//停止轮循
+                dequeueTimer.Change(Timeout.Infinite, Timeout.Infinite);//停止轮循
                 isStop = true;
             }
         }
@@ -73,7 +73,7 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
         private void ActivityHandle(object stateInfo)
         {
             //停止定时器
-            dequeueTimer.Change(-1, -1);
+            dequeueTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             try
             {
@@ -84,7 +84,7 @@ namespace VALRELIO.Services.AccessGate.Common.ActivityEngine
             }
             catch (Exception ex)
             {
-                dequeueTimer.Change(-1, -1);
+                dequeueTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 //将异常转交给合作者代码的处理函数
                 this.HandleActivityException(this.Name, RunCount, ex);

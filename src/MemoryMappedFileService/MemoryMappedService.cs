@@ -36,7 +36,6 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         {
 
             this.MemoryMappedAppServiceConfig = memoryMappedAppService;
-            #region MyRegion
             this.PlatId = platId;
             this.PlatCode = platCode;
             // Signed-in users (services, web hosts, consoles), the system and administrators; not
@@ -80,16 +79,15 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 }
             }
 
-            using (MemoryMappedViewStream stream2 = mmf.CreateViewStream(368, 8))
+            using (MemoryMappedViewStream stream = mmf.CreateViewStream(368, 8))
             {
-                using (BinaryWriter writer = new BinaryWriter(stream2))
+                using (BinaryWriter writer = new BinaryWriter(stream))
                 {
                     writer.Write(DateTime.Now.ToFileTime());
                 }
             }
             this.mutex.ReleaseMutex();
 
-            #endregion
         }
 
         public virtual string ServiceName
@@ -104,11 +102,11 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         {
             get
             {
-                return string.Format(@"Global\{0}", _name);
+                return string.Format(@"Global\{0}", ObjectName);
             }
         }
 
-        private string _name
+        private string ObjectName
         {
             get
             {
@@ -120,7 +118,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         {
             get
             {
-                return string.Format("Global\\MUTEX:{0}", _name);
+                return string.Format("Global\\MUTEX:{0}", ObjectName);
             }
         }
 
@@ -463,9 +461,8 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                     break;
                 case OperationBehave.ReStart:
 
-                    const OperationBehave startOperation = OperationBehave.Stop;
                     //如果前一次是重启则启动服务
-                    Action<OperationBehave, StatusBehave> callBackAfterAction1 = (operation, status) =>
+                    Action<OperationBehave, StatusBehave> callBackAfterStop = (operation, status) =>
                     {
                         if (status == StatusBehave.Stoped)
                         {
@@ -478,11 +475,11 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                     };
                     // The stop and the start each wait for their own state; the restart needs no
                     // timer.
-                    this.DoOperationBehaveAsyn(startOperation, null, callBackAfterAction1);
+                    this.DoOperationBehaveAsyn(OperationBehave.Stop, null, callBackAfterStop);
                     return;
             }
 
-            thread = new Thread((thread2) =>
+            thread = new Thread((state) =>
             {
                 var autoEvent = new AutoResetEvent(false);
                 this.CreateTimer(operationBehave, autoEvent, callBackEndAction);
@@ -501,7 +498,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
         {
             if (this._dequeueTimer != null)
             {
-                _dequeueTimer.Change(-1, -1);
+                _dequeueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _dequeueTimer.Dispose();
                 _dequeueTimer = null;
             }
@@ -516,7 +513,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 switch (operationBehave)
                 {
                     case OperationBehave.Start:
-                        lock (_thisOperatLock)
+                        lock (_operationLock)
                         {
                             if (this.StartBeginTime == null)
                             {
@@ -542,7 +539,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                         }
                         break;
                     case OperationBehave.Stop:
-                        lock (_thisOperatLock)
+                        lock (_operationLock)
                         {
                             this.StartBeginTime = null;//默认为取消
                             if (this.Status != StatusBehave.Stopping && this.Status != StatusBehave.Stoped)
@@ -552,9 +549,8 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                         }
                         break;
                     case OperationBehave.ReStart:
-                        const OperationBehave stopOperation = OperationBehave.Stop;
                         //若前一次是重启,则此处启动服务
-                        Action<OperationBehave, StatusBehave> callBackAfterAction1 = (operation, status) =>
+                        Action<OperationBehave, StatusBehave> callBackAfterStop = (operation, status) =>
                         {
                             if (status == StatusBehave.Stoped)
                             {
@@ -565,7 +561,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                                 callBackEndAction(operation, status);
                             }
                         };
-                        this.DoOperationBehaveSync(stopOperation, null, callBackAfterAction1);
+                        this.DoOperationBehaveSync(OperationBehave.Stop, null, callBackAfterStop);
                         return;
                 }
                 var autoEvent = new AutoResetEvent(false);
@@ -584,7 +580,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
             }
         }
 
-        private object _thisOperatLock = new object();
+        private object _operationLock = new object();
         private Timer _dequeueTimer;
         protected abstract void Start();
         protected abstract void Stop();
@@ -592,23 +588,23 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
 
         private void CreateTimer(OperationBehave operationBehave, AutoResetEvent autoEvent, Action<OperationBehave, StatusBehave> callBackEndAction)
         {
-            DateTime dt1 = DateTime.Now;
+            DateTime beginTime = DateTime.Now;
             // Each operation stops its own timer: nested operations such as a restart run several.
             Timer timer = null;
-            timer = new Timer((a) =>
+            timer = new Timer((state) =>
             {
-                var myEvent = (AutoResetEvent)a;
+                var myEvent = (AutoResetEvent)state;
                 try
                 {
                     //当超过指定时间后认为超时
-                    if (DateTime.Now >= dt1.AddMilliseconds(this.MemoryMappedAppServiceConfig.Timeout))
+                    if (DateTime.Now >= beginTime.AddMilliseconds(this.MemoryMappedAppServiceConfig.Timeout))
                     {
                         var str = string.Format("{1}[{0}]操作超时", operationBehave, this.ServiceName);
                         this.Status = StatusBehave.Abnormal;
                         this.Operation = OperationBehave.None;
                         this.StatusMsg = str;
                         this.logger.Write(str, MsgType.Warning);
-                        timer.Change(-1, -1);
+                        timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                         if (callBackEndAction != null)
                         {
@@ -628,7 +624,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                             if (this.Status == StatusBehave.Inserice)
                             {
                                 this.Operation = OperationBehave.None;
-                                timer.Change(-1, -1);
+                                timer.Change(Timeout.Infinite, Timeout.Infinite);
                                 this.StatusMsg = "";
                                 if (callBackEndAction != null)
                                 {
@@ -645,7 +641,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                             if (this.Status == StatusBehave.Stoped)
                             {
                                 this.Operation = OperationBehave.None;
-                                timer.Change(-1, -1);
+                                timer.Change(Timeout.Infinite, Timeout.Infinite);
                                 this.StatusMsg = "";
                                 if (callBackEndAction != null)
                                 {
@@ -663,7 +659,7 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                     // this timer.
                     if (timer == this._dequeueTimer)
                     {
-                        timer.Change(-1, -1);
+                        timer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                     this.Status = StatusBehave.Abnormal;
                     this.Operation = OperationBehave.None;
@@ -717,20 +713,20 @@ namespace VALRELIO.Services.AccessGate.Common.MemoryMappedFileService
                 return;
             }
 
-            using (var pro = new Process())
+            using (var process = new Process())
             using (var logger = new Queueger(ConfigConstString.LogRoot, LogType.Weekly))
             {
-                pro.StartInfo.FileName = this.MemoryMappedAppServiceConfig.Run;
-                pro.StartInfo.Arguments = this.MemoryMappedAppServiceConfig.Param;
+                process.StartInfo.FileName = this.MemoryMappedAppServiceConfig.Run;
+                process.StartInfo.Arguments = this.MemoryMappedAppServiceConfig.Param;
 
-                if (pro.Start())
+                if (process.Start())
                 {
-                    logger.Write(("已启动服务进程（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
-                    Console.Write("启动进程Id:" + pro.Id);
+                    logger.Write("已启动服务进程（" + this.ServiceName + "）:" + process.StartInfo.FileName + " " + process.StartInfo.Arguments, MsgType.Information);
+                    Console.Write("启动进程Id:" + process.Id);
                 }
                 else
                 {
-                    logger.Write(("启动服务进程失败（" + this.ServiceName + "）:" + pro.StartInfo.FileName + " " + pro.StartInfo.Arguments), MsgType.Information);
+                    logger.Write("启动服务进程失败（" + this.ServiceName + "）:" + process.StartInfo.FileName + " " + process.StartInfo.Arguments, MsgType.Information);
                 }
             }
         }
