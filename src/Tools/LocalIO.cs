@@ -105,7 +105,7 @@ namespace VALRELIO.Services.AccessGate.Common.Tools
                 }
                 else
                 {
-                    var isSumilation = false;
+                    var isChanged = false;
                     var fileInfo = new FileInfo(file);
                     // A file is copied only when it is missing from the previous backup, or its
                     // last write time or its length differs. Files with equal time and size count
@@ -113,17 +113,17 @@ namespace VALRELIO.Services.AccessGate.Common.Tools
                     var differPath = Path.Combine(differBackupPath, fileInfo.Name);
                     if (!File.Exists(differPath))
                     {
-                        isSumilation = true;
+                        isChanged = true;
                     }
                     else
                     {
                         var differFileInfo = new FileInfo(differPath);
                         if (fileInfo.LastWriteTime != differFileInfo.LastWriteTime || fileInfo.Length != differFileInfo.Length)
                         {
-                            isSumilation = true;
+                            isChanged = true;
                         }
                     }
-                    if(isSumilation)
+                    if(isChanged)
                     {
                         if (!Directory.Exists(aimPath))
                             System.IO.Directory.CreateDirectory(aimPath);
