@@ -11,11 +11,11 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// <summary>
         /// The w3svc root of HostName, bound with the credentials set at the time of use.
         /// </summary>
-        private DirectoryEntry _rootEntry {
-            get { return GetDirectoryEntry(entPath); }
+        private DirectoryEntry RootEntry {
+            get { return GetDirectoryEntry(RootPath); }
         }
 
-        private string entPath {
+        private string RootPath {
             get { return string.Format("IIS://{0}/w3svc", this.HostName); }
         }
         /// <summary>
@@ -34,11 +34,10 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// to bindStr. Sites with null bindings are ignored, and an empty tree gives true.
         /// </summary>
         private bool Contains(string bindStr) {
-            using (var rootEntry = GetDirectoryEntry(entPath)) {
-                var ret = rootEntry.Children.Cast<DirectoryEntry>()
+            using (var rootEntry = GetDirectoryEntry(RootPath)) {
+                return rootEntry.Children.Cast<DirectoryEntry>()
                     .All(child => child.SchemaClassName != "IIsWebServer" || child.Properties["ServerBindings"].Value == null ||
                                   child.Properties["ServerBindings"].Value.ToString() != bindStr);
-                return ret;
             }
         }
 
@@ -49,7 +48,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         private string NewWebSiteId() {
 
             var ids = new List<int>(20);
-            foreach (DirectoryEntry obj in _rootEntry.Children) {
+            foreach (DirectoryEntry obj in RootEntry.Children) {
                 if (obj.SchemaClassName.Equals("IIsWebServer")) {
                     int id = 0;
                     int.TryParse(obj.Name, out id);
@@ -68,7 +67,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         private string GetWebSiteId(string siteName) {
             var regex = new Regex("^" + Regex.Escape(siteName) + "$");
 
-            foreach (DirectoryEntry obj in _rootEntry.Children) {
+            foreach (DirectoryEntry obj in RootEntry.Children) {
                 if (obj.SchemaClassName.Equals("IIsWebServer")) {
                     object value = obj.Properties["ServerBindings"].Value;
                     if (value != null && regex.Match(value.ToString()).Success) {
@@ -89,10 +88,9 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// authentication with the stored credentials.
         /// </summary>
         private DirectoryEntry GetDirectoryEntry(string path) {
-            var path2 = UserName == null
+            return UserName == null
                     ? new DirectoryEntry(path)
                     : new DirectoryEntry(path, UserName, Password, AuthenticationTypes.Secure);
-            return path2;
         }
 
         /// <summary>
@@ -100,7 +98,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// an AppPoolId equal to its own name.
         /// </summary>
         private void SetAppToPool(string appname) {
-            foreach (DirectoryEntry root in _rootEntry.Children) {
+            foreach (DirectoryEntry root in RootEntry.Children) {
                 if (root.SchemaClassName.Equals("IIsWebServer")) {
                     foreach (DirectoryEntry applModule in root.Children) {
                         if (applModule.SchemaClassName.Equals("IIsWebVirtualDir")) {
@@ -126,16 +124,16 @@ namespace VALRELIO.Services.AccessGate.Common {
                 throw new Exception("已经有了这样的网站了");
             }
 
-            DirectoryEntry master = _rootEntry.Children.Add(NewWebSiteId(), "IIsWebServer");
-            master.CommitChanges();
+            DirectoryEntry site = RootEntry.Children.Add(NewWebSiteId(), "IIsWebServer");
+            site.CommitChanges();
 
-            master.Properties["ServerBindings"].Value = bindingInformation;
+            site.Properties["ServerBindings"].Value = bindingInformation;
             //格式为："IP地址：端口号：主机头名（通常为域名）"
-            master.Properties["ServerComment"].Value = name;
-            master.Properties["AccessFlags"].Value = 513;
-            master.CommitChanges();
+            site.Properties["ServerComment"].Value = name;
+            site.Properties["AccessFlags"].Value = 513;
+            site.CommitChanges();
 
-            DirectoryEntry root = master.Children.Add("root", "IIsWebVirtualDir");
+            DirectoryEntry root = site.Children.Add("root", "IIsWebVirtualDir");
             root.CommitChanges();
 
             root.Invoke("AppCreate3", 2, name, true);//最后一个参数指示这个应用程序是否拥有自己独立的应用程序池
@@ -149,18 +147,18 @@ namespace VALRELIO.Services.AccessGate.Common {
             // The site is found by pattern, but pools are deleted only when their name equals
             // siteName exactly. The call throws before any change if no site matches.
             string webSiteId = GetWebSiteId(siteName);
-            string appPath = string.Format("{0}/{1}", entPath, webSiteId);
+            string appPath = string.Format("{0}/{1}", RootPath, webSiteId);
             DirectoryEntry webEntry = GetDirectoryEntry(appPath);
-            _rootEntry.Children.Remove(webEntry);
+            RootEntry.Children.Remove(webEntry);
 
-            DirectoryEntry poolEntry = GetDirectoryEntry(entPath + "/AppPools");
+            DirectoryEntry poolEntry = GetDirectoryEntry(RootPath + "/AppPools");
             foreach (DirectoryEntry entry in poolEntry.Children) {
                 if (entry.Name.Equals(siteName)) {
                     entry.DeleteTree();
                 }
             }
 
-            _rootEntry.CommitChanges();
+            RootEntry.CommitChanges();
             //CommitChanges 为目录条目中的属性所作的更改保存在的缓存中 ADSI 提供。 这是将属性更改提交到目录中对象所必需的。
         }
 
@@ -168,10 +166,10 @@ namespace VALRELIO.Services.AccessGate.Common {
             // The pool is addressed by siteName, not by site id. A COMException from the pool step
             // is swallowed, so the call still succeeds once the site itself has stopped.
             string webSiteId = GetWebSiteId(siteName);
-            string appPath = string.Format("{0}/{1}", entPath, webSiteId);
+            string appPath = string.Format("{0}/{1}", RootPath, webSiteId);
             DirectoryEntry webEntry = GetDirectoryEntry(appPath);
 
-            string poolPath = string.Format("{0}/AppPools/{1}", entPath, siteName);
+            string poolPath = string.Format("{0}/AppPools/{1}", RootPath, siteName);
             DirectoryEntry poolEntry = GetDirectoryEntry(poolPath);
 
             webEntry.Invoke("Stop");
@@ -189,10 +187,10 @@ namespace VALRELIO.Services.AccessGate.Common {
             // Same order as Stop: site first, then the same-named pool, whose COMException is
             // ignored.
             string webSiteId = GetWebSiteId(siteName);
-            string appPath = string.Format("{0}/{1}", entPath, webSiteId);
+            string appPath = string.Format("{0}/{1}", RootPath, webSiteId);
             DirectoryEntry webEntry = GetDirectoryEntry(appPath);
 
-            string poolPath = string.Format("{0}/AppPools/{1}", entPath, siteName);
+            string poolPath = string.Format("{0}/AppPools/{1}", RootPath, siteName);
             DirectoryEntry poolEntry = GetDirectoryEntry(poolPath);
 
             webEntry.Invoke("Start");
@@ -242,7 +240,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void CreateApplicationPool(string name, bool isSave = false, string runtimeVersion = "v4.0") {
             DirectoryEntry newpool;
 
-            DirectoryEntry pools = GetDirectoryEntry(entPath + "/AppPools");
+            DirectoryEntry pools = GetDirectoryEntry(RootPath + "/AppPools");
             newpool = pools.Children.Add(name, "IIsApplicationPool");
 
             newpool.Properties["WAMUserName"][0] = UserName;
@@ -264,7 +262,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void AddApplication(string siteName, string path, string physicalPath, string applicationPoolName = null) {
             DirectoryEntry newDir;
             string siteId = GetWebSiteId(siteName);
-            string appPath = string.Format("{0}/{1}/Root", entPath, siteId);
+            string appPath = string.Format("{0}/{1}/Root", RootPath, siteId);
 
             DirectoryEntry parent = GetDirectoryEntry(appPath);
 
@@ -293,7 +291,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void CreateVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
             DirectoryEntry newDir;
             string siteId = GetWebSiteId(siteName);
-            string appPath = string.Format("{0}/{1}/Root", entPath, siteId);
+            string appPath = string.Format("{0}/{1}/Root", RootPath, siteId);
 
             DirectoryEntry parent = GetDirectoryEntry(appPath);
             newDir = parent.Children.Add(path, "IIsWebVirtualDir");
@@ -311,8 +309,8 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         public void ModifyVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
             string siteId = GetWebSiteId(siteName);
-            string applicationPath2 = string.Format("{0}/{1}/Root/{2}", entPath, siteId, path);
-            var app = GetDirectoryEntry(applicationPath2);
+            string virtualDirPath = string.Format("{0}/{1}/Root/{2}", RootPath, siteId, path);
+            var app = GetDirectoryEntry(virtualDirPath);
 
             app.Properties["Path"][0] = physicalPath;
             app.CommitChanges();
@@ -323,7 +321,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// </summary>
         public int GetVirtualDirCount(string siteName, string path = "/", bool searchChildren = false, string applicationPath = "/") {
             string siteId = GetWebSiteId(siteName);
-            string virtualDirPath = string.Format("{0}/{1}/Root{2}", entPath, siteId, path);
+            string virtualDirPath = string.Format("{0}/{1}/Root{2}", RootPath, siteId, path);
             virtualDirPath = virtualDirPath.TrimEnd('/');
 
             return GetIIsWebVirtualDirCount(virtualDirPath, searchChildren);
