@@ -9,20 +9,20 @@ namespace VALRELIO.Services.AccessGate.Common {
     [Obsolete("该IIS控制方法在站点部署在IIS Express 上运行时，存在问题或不可用。")]
     public class IIS7 : InterfaceIIS {
         private const string ApplicationHostConfigPath = @"%systemroot%\System32\inetsrv\config\applicationHost.config";
-        private ServerManager IisManager = new ServerManager(false, ApplicationHostConfigPath);
+        private ServerManager serverManager = new ServerManager(false, ApplicationHostConfigPath);
 
         /// <summary>
         /// A committed manager's configuration is read-only, so the next change goes to a new one.
         /// </summary>
         private void CommitChanges() {
-            IisManager.CommitChanges();
-            IisManager = new ServerManager(false, ApplicationHostConfigPath);
+            serverManager.CommitChanges();
+            serverManager = new ServerManager(false, ApplicationHostConfigPath);
         }
 
         public void Create(string name, string bindingProtocol, string bindingInformation, string physicalPath, string runtimeVersion = "v4.0") {
             // The pool takes the site's name and is committed together with the site. The site
             // will not start automatically.
-            Site newsite = IisManager.Sites.Add(name, bindingProtocol, bindingInformation, physicalPath);
+            Site newsite = serverManager.Sites.Add(name, bindingProtocol, bindingInformation, physicalPath);
             CreateApplicationPool(name, false, runtimeVersion);
             newsite.ServerAutoStart = false;
             newsite.ApplicationDefaults.ApplicationPoolName = name;
@@ -31,12 +31,12 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         public void Remove(string siteName) {
             // A missing site or pool is skipped, and the site is stopped before it is removed.
-            Site site = IisManager.Sites[siteName];
-            ApplicationPool pool = IisManager.ApplicationPools[siteName];
+            Site site = serverManager.Sites[siteName];
+            ApplicationPool pool = serverManager.ApplicationPools[siteName];
 
             if (site != null) {
                 site.Stop();
-                IisManager.Sites.Remove(site);
+                serverManager.Sites.Remove(site);
             }
             if (pool != null) {
                 pool.Delete();
@@ -47,8 +47,8 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         public void Stop(string siteName) {
             // Missing objects, and those already stopping or stopped, are skipped.
-            Site site = IisManager.Sites[siteName];
-            ApplicationPool pool = IisManager.ApplicationPools[siteName];
+            Site site = serverManager.Sites[siteName];
+            ApplicationPool pool = serverManager.ApplicationPools[siteName];
 
             if (site != null && site.State != ObjectState.Stopping && site.State != ObjectState.Stopped) {
                 site.Stop();
@@ -62,14 +62,14 @@ namespace VALRELIO.Services.AccessGate.Common {
         }
 
         public void Start(string siteName) {
-            Site site = IisManager.Sites[siteName];
+            Site site = serverManager.Sites[siteName];
 
             if (site != null && site.State != ObjectState.Started && site.State != ObjectState.Starting) {
                 site.Start();
             }
 
             // Falls back to DefaultAppPool when no pool carries the site's name.
-            ApplicationPool pool = IisManager.ApplicationPools[siteName] ?? IisManager.ApplicationPools["DefaultAppPool"];
+            ApplicationPool pool = serverManager.ApplicationPools[siteName] ?? serverManager.ApplicationPools["DefaultAppPool"];
             if (pool != null && pool.State != ObjectState.Started && pool.State != ObjectState.Starting) {
                 pool.Start();
             }
@@ -88,7 +88,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// the caller's later CommitChanges.
         /// </summary>
         public void CreateApplicationPool(string name, bool isSave = false, string runtimeVersion = "v4.0") {
-            ApplicationPool newpool = IisManager.ApplicationPools.Add(name);
+            ApplicationPool newpool = serverManager.ApplicationPools.Add(name);
             newpool.Enable32BitAppOnWin64 = true;
             newpool.ManagedRuntimeVersion = runtimeVersion;
             //托管管道模式：经典
@@ -101,12 +101,12 @@ namespace VALRELIO.Services.AccessGate.Common {
         }
 
         public void AddApplication(string siteName, string path, string physicalPath, string applicationPoolName = null) {
-            Site site = IisManager.Sites[siteName];
+            Site site = serverManager.Sites[siteName];
             Microsoft.Web.Administration.Application app = site.Applications.Add(path, physicalPath);
 
             // A missing pool is created here and saved by the same commit as the application.
             if (!string.IsNullOrEmpty(applicationPoolName)) {
-                ApplicationPool pool = IisManager.ApplicationPools[applicationPoolName];
+                ApplicationPool pool = serverManager.ApplicationPools[applicationPoolName];
                 if (pool == null) {
                     CreateApplicationPool(applicationPoolName);
                 }
@@ -118,9 +118,9 @@ namespace VALRELIO.Services.AccessGate.Common {
         public void CreateVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
             // A null or empty applicationPath selects the site's first application. A leading
             // slash is added, so "files" becomes "/files".
-            Application app = IisManager.Sites[siteName].Applications[0];
+            Application app = serverManager.Sites[siteName].Applications[0];
             if (!string.IsNullOrEmpty(applicationPath)) {
-                app = IisManager.Sites[siteName].Applications[applicationPath];
+                app = serverManager.Sites[siteName].Applications[applicationPath];
             }
 
             if (!path.StartsWith("/")) {
@@ -133,9 +133,9 @@ namespace VALRELIO.Services.AccessGate.Common {
 
         public void ModifyVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/") {
             // Resolves the application and path the same way as CreateVirtualDir.
-            Application app = IisManager.Sites[siteName].Applications[0];
+            Application app = serverManager.Sites[siteName].Applications[0];
             if (!string.IsNullOrEmpty(applicationPath)) {
-                app = IisManager.Sites[siteName].Applications[applicationPath];
+                app = serverManager.Sites[siteName].Applications[applicationPath];
             }
 
             if (!path.StartsWith("/")) {
@@ -151,7 +151,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// with path.
         /// </summary>
         public int GetVirtualDirCount(string siteName, string path = "/", bool searchChildren = false, string applicationPath = "/") {
-            Application app = IisManager.Sites[siteName].Applications[applicationPath];
+            Application app = serverManager.Sites[siteName].Applications[applicationPath];
             return app.VirtualDirectories.Count(a => a.Path.StartsWith(path));
         }
 
@@ -160,7 +160,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// </summary>
         public int GetNextVirtualDirIndex(string siteName) {
             int order = GetVirtualDirCount(siteName, "/FileStorage/");
-            order += IisManager.Sites[siteName].Applications.Count(a => a.Path.StartsWith("/FileStorage/"));
+            order += serverManager.Sites[siteName].Applications.Count(a => a.Path.StartsWith("/FileStorage/"));
             return order + 1;
         }
 
@@ -168,7 +168,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// Returns Unknown for a missing site and for any state not listed.
         /// </summary>
         public IISStatus Status(string siteName) {
-            Site site = IisManager.Sites[siteName];
+            Site site = serverManager.Sites[siteName];
             if (site != null) {
                 switch (site.State) {
                     case ObjectState.Started: return IISStatus.Started;

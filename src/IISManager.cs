@@ -46,12 +46,11 @@ namespace VALRELIO.Services.AccessGate.Common {
         public static int GetLocalIISType() {
             // Falls back to the registry MajorVersion if the metabase property cannot be read. Any
             // other failure returns 0.
-            DirectoryEntry iis = null;
             try {
-                iis = new DirectoryEntry("IIS://localhost/W3SVC/INFO");
+                var infoEntry = new DirectoryEntry("IIS://localhost/W3SVC/INFO");
                 var iisMajorVer = 7;
                 try { 
-                    iisMajorVer = (int)iis.Properties["MajorIISVersionNumber"].Value;
+                    iisMajorVer = (int)infoEntry.Properties["MajorIISVersionNumber"].Value;
                 }catch(Exception) {
                     Register r = new Register(@"SYSTEM\CurrentControlSet\services\W3SVC\Parameters", RegDomain.LocalMachine);
                     iisMajorVer = (int)r.ReadRegeditKey("MajorVersion");

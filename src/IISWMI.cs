@@ -291,9 +291,9 @@ namespace VALRELIO.Services.AccessGate.Common
         public void ModifyVirtualDir(string siteName, string path, string physicalPath, string applicationPath = "/")
         {
             //get the Virtual Directory WMI object
-            var application = new ManagementObject(string.Format("\\\\.\\root\\WebAdministration:VirtualDirectory.ApplicationPath='{2}',Path='{0}',SiteName='{1}'", path, siteName, applicationPath));
-            application.SetPropertyValue("PhysicalPath", physicalPath);
-            application.Put();
+            var virtualDir = new ManagementObject(string.Format("\\\\.\\root\\WebAdministration:VirtualDirectory.ApplicationPath='{2}',Path='{0}',SiteName='{1}'", path, siteName, applicationPath));
+            virtualDir.SetPropertyValue("PhysicalPath", physicalPath);
+            virtualDir.Put();
         }
 
         public int GetVirtualDirCount(string siteName, string path = "/", bool searchChildren = false, string applicationPath = "/")
