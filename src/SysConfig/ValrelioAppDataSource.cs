@@ -13,8 +13,8 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
     {
         private XmlDocument _bizConfig;
 
-        private XmlNodeList dataSource;
-        private XmlNamespaceManager xm = null;
+        private XmlNodeList dataSourceNodes;
+        private XmlNamespaceManager namespaceManager = null;
 
         public string FilePath;
 
@@ -31,11 +31,11 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
              // The root's namespace URI is bound to the prefix "ns" so every XPath below can match
              // elements in a default namespace; without the prefix, unprefixed names would match
              // nothing.
-             xm = new XmlNamespaceManager(_bizConfig.NameTable);
-             xm.AddNamespace("ns", root.NamespaceURI);
+             namespaceManager = new XmlNamespaceManager(_bizConfig.NameTable);
+             namespaceManager.AddNamespace("ns", root.NamespaceURI);
              // Only dataSource elements under ds/dataSources are read; Save takes this node list
              // again after every change.
-             dataSource = SelectDataSourceNodes();
+             dataSourceNodes = SelectDataSourceNodes();
 
        
         }
@@ -52,11 +52,11 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     return this.dataSourceList;
 
                 List<DataSource> dataSourceList = new List<DataSource>();
-                if (dataSource != null)
+                if (dataSourceNodes != null)
                 {
                     // Throws if any dataSource lacks a Data Source or User ID property, so one bad
                     // entry makes the whole list unreadable.
-                    dataSourceList.AddRange(dataSource.Cast<XmlNode>().Select(dsXml => GetDataSource(dsXml)));
+                    dataSourceList.AddRange(dataSourceNodes.Cast<XmlNode>().Select(dsXml => GetDataSource(dsXml)));
                 }
 
                 this.dataSourceList= dataSourceList;
@@ -106,26 +106,26 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                 description = attr.Value;
             }
 
-            XmlNode node = dataXml.SelectSingleNode("ns:providerName",xm); 
+            XmlNode node = dataXml.SelectSingleNode("ns:providerName",namespaceManager); 
             if (node != null)
                 providerName = node.InnerText;
-            node = dataXml.SelectSingleNode("ns:databaseType",xm);
+            node = dataXml.SelectSingleNode("ns:databaseType",namespaceManager);
             if (node != null)
                 databaseType = node.InnerText;
-            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Data Source']",xm);
+            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Data Source']",namespaceManager);
             if (node == null)
                 throw new Exception("未指定数据源");
             dataSource = node.InnerText;
-            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Initial Catalog']",xm);
+            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Initial Catalog']",namespaceManager);
             if (node == null)
                 initialCatalog = string.Empty;
             else
                 initialCatalog = node.InnerText;
-            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='User ID']",xm);
+            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='User ID']",namespaceManager);
             if (node == null)
                 throw new Exception("未指定数据库帐号");
             userId = node.InnerText;
-            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Password']",xm);
+            node = dataXml.SelectSingleNode("ns:properties//ns:property[@name='Password']",namespaceManager);
             if (node != null)
                 password = node.InnerText;
 
@@ -177,7 +177,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// </summary>
         private XmlElement GetDataSourceNode(string dsName)
         {
-            foreach (XmlElement dataSource in dataSource)
+            foreach (XmlElement dataSource in dataSourceNodes)
             {
                 var dataSourceName = dataSource.GetAttribute("name");
                 if (dataSourceName.Equals(dsName, StringComparison.CurrentCultureIgnoreCase))
@@ -202,7 +202,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
             if (dataSourceNode != null)
             {
                 dataSourceNode.SetAttribute("description", ds.Description);
-                XmlNode node = dataSourceNode.SelectSingleNode("ns:providerName",xm);
+                XmlNode node = dataSourceNode.SelectSingleNode("ns:providerName",namespaceManager);
                 if (node != null)
                 {
                     // The provider element is derived from DatabaseType, so a ProviderName set on
@@ -216,7 +216,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     dataSourceNode.AppendChild(providerNode);
                 }
 
-                node = dataSourceNode.SelectSingleNode("ns:databaseType",xm);
+                node = dataSourceNode.SelectSingleNode("ns:databaseType",namespaceManager);
                 if (node != null)
                 {
                     node.InnerText = ds.DatabaseType;
@@ -228,7 +228,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     dataSourceNode.AppendChild(databaseTypeNode);
                 }
 
-                var propertiesNode = dataSourceNode.SelectSingleNode("ns:properties", xm) ??
+                var propertiesNode = dataSourceNode.SelectSingleNode("ns:properties", namespaceManager) ??
                                      dataSourceNode.AppendChild(_bizConfig.CreateElement("properties",_bizConfig.DocumentElement.NamespaceURI));
 
                 foreach (var property in ds.Properties)
@@ -241,7 +241,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     }
                     // The property name goes into the XPath between single quotes, so a name
                     // containing a quote makes the expression fail.
-                    node = dataSourceNode.SelectSingleNode("ns:properties/ns:property[@name='" + property.Name + "']",xm);
+                    node = dataSourceNode.SelectSingleNode("ns:properties/ns:property[@name='" + property.Name + "']",namespaceManager);
                     if (node != null)
                     {
                         node.InnerText = property.Value;
@@ -262,13 +262,13 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
 
                 // Missing ds and dataSources containers are created, so a file without them still
                 // gains a valid entry.
-                var dsNode = _bizConfig.SelectSingleNode("descendant::ns:ds",xm);
+                var dsNode = _bizConfig.SelectSingleNode("descendant::ns:ds",namespaceManager);
                 if (dsNode == null)
                 {
                     dsNode= _bizConfig.DocumentElement.AppendChild(_bizConfig.CreateElement("ds", _bizConfig.DocumentElement.NamespaceURI));
                 }
 
-                var dataSources = _bizConfig.SelectSingleNode("descendant::ns:ds/ns:dataSources",xm);
+                var dataSources = _bizConfig.SelectSingleNode("descendant::ns:ds/ns:dataSources",namespaceManager);
                 if (dataSources == null)
                 {
                     dataSources = dsNode.AppendChild(_bizConfig.CreateElement("dataSources", _bizConfig.DocumentElement.NamespaceURI));
@@ -304,13 +304,13 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         private void Save()
         {
            _bizConfig.Save(FilePath);
-           dataSource = SelectDataSourceNodes();
+           dataSourceNodes = SelectDataSourceNodes();
            dataSourceList = null;
         }
 
         private XmlNodeList SelectDataSourceNodes()
         {
-            return _bizConfig.DocumentElement.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource", xm);
+            return _bizConfig.DocumentElement.SelectNodes("descendant::ns:ds/ns:dataSources/ns:dataSource", namespaceManager);
         }
     }
 }
