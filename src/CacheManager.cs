@@ -217,7 +217,6 @@ namespace VALRELIO.Services.AccessGate.Common
 
             cacheKey = GetKey(cacheKey);
             DateTime endTime = DateTime.Now;
-            TimeSpan addSpan = new TimeSpan();
 
             switch (expireType)
             {
@@ -245,7 +244,7 @@ namespace VALRELIO.Services.AccessGate.Common
 
             // This is taken after Cache.Set, so the recorded span is a little shorter than the one
             // the cache uses.
-            addSpan = endTime - DateTime.Now;
+            TimeSpan addSpan = endTime - DateTime.Now;
             lock (ThisLock)
             {
                 // Setting a key again replaces its record, which also restarts AddTime.

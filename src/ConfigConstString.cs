@@ -362,8 +362,7 @@ namespace VALRELIO.Services.AccessGate.Common
             }
             set
             {
-                bool currentValue = value;
-                AppSettingConfig.Instance.SetAppSettingKey("IsInfoAndDebugLogEnabled", currentValue.ToString());
+                AppSettingConfig.Instance.SetAppSettingKey("IsInfoAndDebugLogEnabled", value.ToString());
             }
         }
 

@@ -47,20 +47,19 @@ namespace VALRELIO.Services.AccessGate.Common
         /// </summary>
         public static GSqlConnection GetGSqlConnection(string serverHost, string serviceName, string userId, string password, string translateMode = "TRANSLATE")
         {
-            GSqlConnection oCon;
             var builder = new GSqlConnectionStringBuilder { TranslateMode = translateMode };
             builder.NativeConnectionString =
-                OracleGsqlClient.GetConnectString(serverHost, serviceName, userId,
+                GetConnectString(serverHost, serviceName, userId,
                     password);
             builder.NativeProvider = "Oracle.DataAccess.Client";
             builder.NativeDBType = "Oracle";
 
             // The builder is attached after the connection is created, so the native settings
             // above must be complete before this assignment.
-            oCon = GSqlProviderFactory.GetDefaultProviderFactory(NativeDb.Oracle).CreateConnection();
-            oCon.ConnectionStringBuilder = builder;
+            GSqlConnection connection = GSqlProviderFactory.GetDefaultProviderFactory(NativeDb.Oracle).CreateConnection();
+            connection.ConnectionStringBuilder = builder;
 
-            return oCon;
+            return connection;
         }
 
         /// <summary>
@@ -95,7 +94,7 @@ namespace VALRELIO.Services.AccessGate.Common
 
         public object ExecuteScalar(string sqlStr)
         {
-           GSqlCommand cmd = CreateDbCommand();
+            GSqlCommand cmd = CreateDbCommand();
             cmd.CommandText = sqlStr;
             return cmd.ExecuteScalar();
         }
@@ -106,13 +105,11 @@ namespace VALRELIO.Services.AccessGate.Common
         private GSqlCommand CreateDbCommand()
         {
             Open();
-            var cmd = new GSqlCommand
+            return new GSqlCommand
             {
                 Connection = _con,
                 CommandType = CommandType.Text
             };
-
-            return cmd;
         }
 
         /// <summary>

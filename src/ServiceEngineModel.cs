@@ -120,7 +120,7 @@ namespace VALRELIO.Services.AccessGate.Common
                 var v = value.ToUpper();
                 if (v.Contains("$VALRELIO$"))
                 {
-                    v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath); ;
+                    v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath);
                 }
                 if (v.Contains("$PLATCODE$"))
                 {
@@ -144,7 +144,7 @@ namespace VALRELIO.Services.AccessGate.Common
                 var v = value.ToUpper();
                 if (v.Contains("$VALRELIO$"))
                 {
-                    v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath); ;
+                    v = v.Replace("$VALRELIO$", ConfigConstString.ValrelioInstallPath);
                 }
                 if (v.Contains("$PLATCODE$"))
                 {

@@ -114,8 +114,7 @@ namespace VALRELIO.Services.AccessGate.Common
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = sqlStr;
             // Returns the first column of the first row, or null when there are no rows.
-            object obj = cmd.ExecuteScalar();
-            return obj;
+            return cmd.ExecuteScalar();
         }
 
         /// <summary>

@@ -247,7 +247,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                 if (this.DataService != null && this.DataService.DataSources != null && this.DataService.DataSources.Count > 0)
                 {
                     var ds = this.DataService.Default;
-                    re = new KeyValuePair<bool, string>(ds != null ? true : false, ds != null ? "" : "default数据源不存在");
+                    re = new KeyValuePair<bool, string>(ds != null, ds != null ? "" : "default数据源不存在");
                     if (ds == null) return re;
                     // PASSWORD may be empty. Any other empty property, or none at all, counts as
                     // not initialized.
