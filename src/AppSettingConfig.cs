@@ -12,7 +12,7 @@ namespace VALRELIO.Services.AccessGate.Common
     /// </summary>
     public class AppSettingConfig
     {
-        private static System.Timers.Timer t;
+        private static System.Timers.Timer saveTimer;
 
         private static readonly AppSettingConfig instance;
 
@@ -72,10 +72,10 @@ namespace VALRELIO.Services.AccessGate.Common
                     watch.EnableRaisingEvents = true;
                 }
             }
-            // The timer is created disabled and GetUp enables it. Once running, it writes the
+            // The timer is created disabled and DeferSave enables it. Once running, it writes the
             // document every 5000 ms if a change is pending.
-            t = new System.Timers.Timer(5000) { AutoReset = true };
-            t.Elapsed += t_Elapsed;
+            saveTimer = new System.Timers.Timer(5000) { AutoReset = true };
+            saveTimer.Elapsed += saveTimer_Elapsed;
         }
 
         private static void watch_Changed(object sender, FileSystemEventArgs e)
@@ -116,10 +116,10 @@ namespace VALRELIO.Services.AccessGate.Common
             }
         }
 
-        static void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        static void saveTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Disabled while saving so a slow write is not overlapped by the next tick.
-            t.Enabled = false;
+            saveTimer.Enabled = false;
             try
             {
                 lock (_lock)
@@ -135,7 +135,7 @@ namespace VALRELIO.Services.AccessGate.Common
             }
             finally
             {
-                t.Enabled = true;
+                saveTimer.Enabled = true;
             }
         }
 
@@ -163,10 +163,10 @@ namespace VALRELIO.Services.AccessGate.Common
         /// Defers the save: marks the document dirty and lets the timer write it within about 5
         /// seconds.
         /// </summary>
-        void GetUp()
+        void DeferSave()
         {
             isNeedSave = true;
-            t.Enabled = true;
+            saveTimer.Enabled = true;
         }
 
         /// <summary>
@@ -203,13 +203,13 @@ namespace VALRELIO.Services.AccessGate.Common
                 if (appSettingNode == null)
                     appSettingNode = cfgDoc.DocumentElement.AppendChild(cfgDoc.CreateElement("appSettings"));
 
-                bool getup = false;
+                bool deferSave = false;
 
                 var xmlAppSetting = (XmlElement)appSettingNode.SelectSingleNode("//add[@key='" + key + "']");
                 if (xmlAppSetting != null)
                 {
                     if (xmlAppSetting.GetAttribute("value") == value)
-                        getup = false;
+                        deferSave = false;
                     else
                     {
                         xmlAppSetting.SetAttribute("value", value);
@@ -218,7 +218,7 @@ namespace VALRELIO.Services.AccessGate.Common
                             SaveConfigDoc();
                             return;
                         }
-                        getup = true;
+                        deferSave = true;
                     }
                 }
                 else
@@ -231,10 +231,10 @@ namespace VALRELIO.Services.AccessGate.Common
                     appSettingNode.AppendChild(xmlNode);
                     if (saveAtOnce)
                         SaveConfigDoc();
-                    getup = !saveAtOnce;
+                    deferSave = !saveAtOnce;
                 }
-                if (getup)
-                    GetUp();
+                if (deferSave)
+                    DeferSave();
             }
         }
     }
