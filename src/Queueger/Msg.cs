@@ -21,20 +21,20 @@ namespace VALRELIO.Services.AccessGate.Common.Queueger
         public Msg() : this("", MsgType.Unknown)
         { }
 
-        public Msg(string t, MsgType p) : this(DateTime.Now, t, p)
+        public Msg(string text, MsgType type) : this(DateTime.Now, text, type)
         { }
 
         /// <summary>
         /// Text stays null for exception entries.
         /// </summary>
-        public Msg(Exception exception, MsgType p) : this(DateTime.Now, null, p, exception)
+        public Msg(Exception exception, MsgType type) : this(DateTime.Now, null, type, exception)
         { }
 
-        public Msg(DateTime dt, string t, MsgType p, Exception exception =null )
+        public Msg(DateTime datetime, string text, MsgType type, Exception exception = null)
         {
-            Datetime = dt;
-            Type = p;
-            Text = t;
+            Datetime = datetime;
+            Type = type;
+            Text = text;
             Exception = exception;
         }
 
