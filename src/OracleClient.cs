@@ -49,7 +49,7 @@ namespace VALRELIO.Services.AccessGate.Common
                 {
                     ConnectionString =
                         GetConnectString(Addr, DataSource, UserId, Password)
-        };
+                };
         }
 
         /// <summary>

@@ -7,9 +7,10 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
     /// A named settings module holding its config groups.
     /// </summary>
     public class ConfigModule
-    {        public ConfigModule()
+    {
+        public ConfigModule()
         {
-           Group=new List<ConfigGroup>();
+            Group=new List<ConfigGroup>();
         }
         
         [XmlAttribute("name")]

@@ -100,7 +100,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     }
                     catch (Exception ex)
                     {
-                       new Queueger.Queueger(ConfigConstString.LogRoot, Queueger.LogType.Weekly).Write(ex,MsgType.Error);
+                        new Queueger.Queueger(ConfigConstString.LogRoot, Queueger.LogType.Weekly).Write(ex,MsgType.Error);
                     }
                 }
             }

@@ -23,19 +23,19 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         public ValrelioAppDataSource(string filePath)
         {
             this.FilePath = filePath;
-             _bizConfig = new XmlDocument();
-             _bizConfig.Load(filePath);
+            _bizConfig = new XmlDocument();
+            _bizConfig.Load(filePath);
 
-             XmlNode root = _bizConfig.DocumentElement;
+            XmlNode root = _bizConfig.DocumentElement;
 
-             // The root's namespace URI is bound to the prefix "ns" so every XPath below can match
-             // elements in a default namespace; without the prefix, unprefixed names would match
-             // nothing.
-             namespaceManager = new XmlNamespaceManager(_bizConfig.NameTable);
-             namespaceManager.AddNamespace("ns", root.NamespaceURI);
-             // Only dataSource elements under ds/dataSources are read; Save takes this node list
-             // again after every change.
-             dataSourceNodes = SelectDataSourceNodes();
+            // The root's namespace URI is bound to the prefix "ns" so every XPath below can match
+            // elements in a default namespace; without the prefix, unprefixed names would match
+            // nothing.
+            namespaceManager = new XmlNamespaceManager(_bizConfig.NameTable);
+            namespaceManager.AddNamespace("ns", root.NamespaceURI);
+            // Only dataSource elements under ds/dataSources are read; Save takes this node list
+            // again after every change.
+            dataSourceNodes = SelectDataSourceNodes();
 
        
         }
@@ -69,9 +69,9 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
         /// GetDataSourceNode uses when writing.
         /// </summary>
         public bool Contains(string dsName)
-       {
-           return DataSourceList.Exists(a => a.Name.Equals(dsName,StringComparison.CurrentCultureIgnoreCase));  
-       }
+        {
+            return DataSourceList.Exists(a => a.Name.Equals(dsName,StringComparison.CurrentCultureIgnoreCase));  
+        }
 
         public DataSource GetDataSource(string dsName)
         {
