@@ -67,7 +67,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
 
             // An exception here fails the type initializer, so every later use of SysConfigManager
             // throws.
-            SysConfig = VALRELIO.Services.AccessGate.Common.Xml.XmlFileDeserialize<SysConfig>(valrelioConfigPath);
+            SysConfig = Xml.XmlFileDeserialize<SysConfig>(valrelioConfigPath);
 
             // Watches only the config file's last-write time. Events are enabled last, after the
             // handler is attached.
@@ -96,7 +96,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                     {
                         // The whole object is replaced. If parsing fails, the error is logged and
                         // the previous settings stay in use.
-                        _sysConfig = VALRELIO.Services.AccessGate.Common.Xml.XmlFileDeserialize<SysConfig>(valrelioConfigPath);
+                        _sysConfig = Xml.XmlFileDeserialize<SysConfig>(valrelioConfigPath);
                     }
                     catch (Exception ex)
                     {
@@ -114,7 +114,7 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
             isSave = true;
             SysConfig.LastWriteTime = DateTime.Now;
             
-            VALRELIO.Services.AccessGate.Common.Xml.XmlSerialize<SysConfig>(valrelioConfigPath, SysConfig, false, false);
+            Xml.XmlSerialize<SysConfig>(valrelioConfigPath, SysConfig, false, false);
         }
 
         /// <summary>
@@ -243,25 +243,25 @@ namespace VALRELIO.Services.AccessGate.Common.SysConfig
                 // Once the check passes, the result is cached for the life of the process and not
                 // rechecked after a reload.
                 if (_isInstalledDefaultDataService) return new KeyValuePair<bool, string>(true, "系统已初始化过");
-                var re = new KeyValuePair<bool, string>(false, "未找到default数据源配置");
+                var result = new KeyValuePair<bool, string>(false, "未找到default数据源配置");
                 if (this.DataService != null && this.DataService.DataSources != null && this.DataService.DataSources.Count > 0)
                 {
                     var ds = this.DataService.Default;
-                    re = new KeyValuePair<bool, string>(ds != null, ds != null ? "" : "default数据源不存在");
-                    if (ds == null) return re;
+                    result = new KeyValuePair<bool, string>(ds != null, ds != null ? "" : "default数据源不存在");
+                    if (ds == null) return result;
                     // PASSWORD may be empty. Any other empty property, or none at all, counts as
                     // not initialized.
                     if (ds.PropertyDictionary == null || ds.PropertyDictionary.Where(kv => kv.Key != ConfigValue.DataBaseConstStr.PASSWORD).Any(kv => string.IsNullOrEmpty(kv.Value)))
                     {
-                        re = new KeyValuePair<bool, string>(false, "default数据源未正确配置或系统未完成初始化");
+                        result = new KeyValuePair<bool, string>(false, "default数据源未正确配置或系统未完成初始化");
                     }
                     else
                     {
                         _isInstalledDefaultDataService = true;
-                        re = new KeyValuePair<bool, string>(true, "default数据源配置格式正常");
+                        result = new KeyValuePair<bool, string>(true, "default数据源配置格式正常");
                     }
                 }
-                return re;
+                return result;
             }
         }
 
