@@ -218,8 +218,7 @@ namespace VALRELIO.Services.AccessGate.Common {
         /// longer enumerated.
         /// </summary>
         public IISStatus Status(string siteName) {
-            string path = string.Format("IIS://{0}/w3svc", this.HostName);
-            DirectoryEntry rootEntry = GetDirectoryEntry(path);
+            DirectoryEntry rootEntry = GetDirectoryEntry(RootPath);
 
             IEnumerator e = rootEntry.Children.GetEnumerator();
             string siteId = GetWebSiteId(siteName);
